@@ -1,6 +1,4 @@
 using System;
-using NationalInstruments.VeriStand.DataTypes;
-using NationalInstruments.VeriStand.SystemStorage;
 using System.Net.Sockets;
 using NationalInstruments.VeriStand.Contracts;
 
@@ -206,7 +204,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
 
         public override Error GetTargetState(string target, out TargetState state)
         {
-            Byte iState = (Byte)TargetState.ModelStarted;
+            Byte iState = (Byte)TargetState.Running;
             Error error = _server.GetTargetState(target, out iState);
             state = (TargetState)iState;
             return error;

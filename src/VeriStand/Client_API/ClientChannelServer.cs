@@ -24,7 +24,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
 
         public void InitializeServer(string address)
         {
-            this.InitializeChannel("ChannelServer", address, ServerServiceLocation.ServerManager);
+            this.InitializeChannel("ChannelServer", address, ServerServiceLocation.VeriStandServer);
         }
 
         #endregion

@@ -7,11 +7,11 @@ using System.ServiceModel;
 /// A class communicating with the data server.
 /// </summary>
 [CallbackBehavior(UseSynchronizationContext = false)]
-internal class ClientDataServer : ServiceClient<Contracts.IDataServices2>, Contracts.IDataServices2, IDataServicesClient, IClientServer
+internal class ClientDataServer : ServiceClient<Contracts.IDataServices2>, Contracts.IDataServices2, Contracts.IDataServiceStatusCallback, IDataServicesClient, IClientServer
 {
     public void InitializeServer(string address)
     {
-        InitializeChannel("DataServer", address, Contracts.ServerServiceLocation.Local);
+        InitializeChannel("DataServer", address, Contracts.ServerServiceLocation.VeriStandServer);
     }
 
     #region IDataServices2 Members

@@ -125,8 +125,9 @@ namespace NationalInstruments.VeriStand.ClientAPI
             binding.SendTimeout = TimeSpan.Parse(bindingSettings.SendTimeout);
 
             _chanFactory = new DuplexChannelFactory<ProxyType>(this, binding);
-            _chanFactory.Endpoint.Behaviors.Find<CallbackBehaviorAttribute>().MaxItemsInObjectGraph =
-                maxItemsInObjectGraph;
+            var callbackBehavior = _chanFactory.Endpoint.Behaviors.Find<CallbackBehaviorAttribute>();
+            if (callbackBehavior != null) // Mono does not add the callback class's attribute
+                callbackBehavior.MaxItemsInObjectGraph = maxItemsInObjectGraph;
 
             _serviceName = serviceName;
             _address = address;

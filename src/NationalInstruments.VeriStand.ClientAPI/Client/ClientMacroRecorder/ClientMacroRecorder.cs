@@ -229,7 +229,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
         }
 
         /// <inheritdoc />
-        public Error VisitMacroCmd(ModelCommand command, ModelCommandSetExecutionState args)
+        public Error VisitMacroCmd(WorkspaceMacro.ModelCommand command, ModelCommandSetExecutionState args)
         {
             if (ClientCallbackOnMacroCommandLine == null)
             {
@@ -242,7 +242,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
         }
 
         /// <inheritdoc />
-        public Error VisitMacroCmd(ModelCommand command, ModelCommandSaveState args)
+        public Error VisitMacroCmd(WorkspaceMacro.ModelCommand command, ModelCommandSaveState args)
         {
             if (ClientCallbackOnMacroCommandLine == null)
             {
@@ -255,7 +255,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
         }
 
         /// <inheritdoc />
-        public Error VisitMacroCmd(ModelCommand command, ModelCommandRestoreState args)
+        public Error VisitMacroCmd(WorkspaceMacro.ModelCommand command, ModelCommandRestoreState args)
         {
             if (ClientCallbackOnMacroCommandLine == null)
             {
@@ -309,7 +309,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
             {
                 if (!_r._recordMode)
                     return;
-                CommandBase wsCmd = ModelCommand.SetExecutionState(target, modelpath, status);
+                CommandBase wsCmd = WorkspaceMacro.ModelCommand.SetExecutionState(target, modelpath, status);
                 _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
                 wsCmd.Accept(_r);
             }
@@ -320,7 +320,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
             {
                 if (!_r._recordMode)
                     return;
-                CommandBase wsCmd = ModelCommand.SaveState(target, modelPath, filePath);
+                CommandBase wsCmd = WorkspaceMacro.ModelCommand.SaveState(target, modelPath, filePath);
                 _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
                 wsCmd.Accept(_r);
             }
@@ -331,7 +331,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
             {
                 if (!_r._recordMode)
                     return;
-                CommandBase wsCmd = ModelCommand.RestoreState(target, modelPath,filePath);
+                CommandBase wsCmd = WorkspaceMacro.ModelCommand.RestoreState(target, modelPath,filePath);
                 _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
                 wsCmd.Accept(_r);
             }

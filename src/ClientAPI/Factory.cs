@@ -1,0 +1,13 @@
+namespace NationalInstruments.VeriStand.ClientAPI
+{
+    /// <summary>
+    /// The entry point of the client API: each getter returns an interface bound to the gateway at the given address.
+    /// </summary>
+    public class Factory
+    {
+        public IWorkspace2 GetIWorkspace2(string address)
+        {
+            return WorkspaceAggregator.Create(address);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace NationalInstruments.VeriStand.ClientAPI
+{
+    partial class GatewayInformation
+    {
+        partial void ChangeAddress(ref string value);
+    }
+}

@@ -1,0 +1,10 @@
+namespace NationalInstruments.VeriStand.ClientAPI.Properties
+{
+    /// <summary>
+    /// The library's message texts.
+    /// </summary>
+    internal static class Resources
+    {
+        internal static string NotARegisteredCallback => "The callback is not registered for this channel.";
+    }
+}

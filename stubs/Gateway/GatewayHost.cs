@@ -1,0 +1,118 @@
+// Stand-in for the VeriStand Gateway: hosts, over net.tcp at one address, one WCF service per client class of the
+// library, all answered from one system kept in memory, and the HTTP service locator that tells their ports.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Net;
+using System.ServiceModel;
+using System.ServiceModel.Description;
+using System.Text;
+using System.Threading;
+using NationalInstruments.VeriStand.ClientAPI;
+using NationalInstruments.VeriStand.Contracts;
+using ServiceConfiguration = NationalInstruments.VeriStand.ClientAPI.ServiceConfiguration;
+
+namespace NationalInstruments.VeriStand.Gateway
+{
+    public class GatewayHost : IDisposable
+    {
+        private readonly ServiceConfiguration _configuration = new ServiceConfiguration();
+        private readonly List<ServiceHost> _hosts = new List<ServiceHost>();
+        private readonly List<IDisposable> _services = new List<IDisposable>();
+        private readonly Dictionary<string, int> _ports = new Dictionary<string, int>();
+        private readonly HttpListener _locator = new HttpListener();
+        private readonly string _address;
+
+        public GatewayHost(string address)
+        {
+            _address = address;
+            _configuration.ReadConfiguration();
+            var system = new GatewaySystem(address);
+            Host<IDataServices2>(new DataServer(system), "DataServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
+        }
+
+        private void Host<TContract>(object service, string serviceName, string uriBase, int port)
+        {
+            ChannelBindingSettings settings = _configuration.TcpBinding;
+            var binding = new NetTcpBinding(SecurityMode.None)
+            {
+                TransferMode = settings.TransferMode,
+                MaxBufferPoolSize = settings.MaxBufferPoolSize,
+                MaxBufferSize = settings.MaxBufferSize,
+                MaxReceivedMessageSize = settings.MaxReceivedMessageSize,
+                CloseTimeout = TimeSpan.Parse(settings.CloseTimeout),
+                OpenTimeout = TimeSpan.Parse(settings.OpenTimeout),
+                ReceiveTimeout = TimeSpan.Parse(settings.ReceiveTimeout),
+                SendTimeout = TimeSpan.Parse(settings.SendTimeout),
+            };
+            settings.ReaderQuotas.CopyTo(binding.ReaderQuotas);
+            var host = new ServiceHost(service);
+            host.Description.Behaviors.Find<ServiceBehaviorAttribute>().MaxItemsInObjectGraph = settings.MaxItemsInObjectGraph;
+            host.AddServiceEndpoint(typeof(TContract), binding, "net.tcp://" + _address + ":" + port + uriBase + serviceName);
+            _hosts.Add(host);
+            _ports[(uriBase + serviceName).TrimStart('/')] = port;
+            if (service is IDisposable)
+            {
+                _services.Add((IDisposable)service);
+            }
+        }
+
+        public void Start()
+        {
+            foreach (ServiceHost host in _hosts)
+            {
+                host.Open();
+            }
+            _locator.Prefixes.Add("http://" + _address + ":" + _configuration.ServiceLocatorPortNumber + "/");
+            _locator.Start();
+            new Thread(AnswerLocatorQueries) { IsBackground = true }.Start();
+        }
+
+        private void AnswerLocatorQueries()
+        {
+            while (_locator.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = _locator.GetContext();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                string path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath).TrimStart('/');
+                int port;
+                string answer = path.Length == 0 ? "VeriStand Gateway" :
+                    _ports.TryGetValue(path, out port) ? string.Format(CultureInfo.InvariantCulture, "{0} {0}", port) : null;
+                context.Response.StatusCode = answer == null ? 404 : 200;
+                byte[] body = Encoding.UTF8.GetBytes(answer ?? "Unknown service");
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (IDisposable service in _services)
+            {
+                service.Dispose();
+            }
+            if (_locator.IsListening)
+            {
+                _locator.Stop();
+            }
+            foreach (ServiceHost host in _hosts)
+            {
+                try
+                {
+                    host.Close(TimeSpan.FromSeconds(3));
+                }
+                catch (Exception)
+                {
+                    host.Abort();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,137 @@
+// Part of the stand-in for the VeriStand Gateway: the system it keeps in memory in place of real-time targets.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using NationalInstruments.VeriStand.ClientAPI;
+
+namespace NationalInstruments.VeriStand.Gateway
+{
+    /// <summary>
+    /// Error codes of the stand-in gateway.
+    /// </summary>
+    internal enum GatewayError
+    {
+        UnknownNode = -307700,
+        WrongPassword = -307701,
+        SizeMismatch = -307702,
+        InvalidSystemDefinition = -307703,
+        NotSupported = -307704,
+    }
+
+    /// <summary>
+    /// The deployed system: its definition, the state of each target and the current value of each channel.
+    /// Every service of the stand-in reads and changes this one object, under its lock.
+    /// </summary>
+    internal class GatewaySystem
+    {
+        public readonly object Lock = new object();
+        public readonly string Address;
+        public SystemDefinition Definition;
+        public string SystemDefinitionPath = string.Empty;
+        public string WorkspaceFile = string.Empty;
+        public string DeployedPath;
+        public string Md5 = string.Empty;
+        public bool Connected;
+        public string Password = string.Empty;
+        public readonly Dictionary<string, TargetState> Targets = new Dictionary<string, TargetState>();
+        public readonly Dictionary<string, DataArray> Values = new Dictionary<string, DataArray>();
+
+        public GatewaySystem(string address)
+        {
+            Address = address;
+        }
+
+        public static Error Fail(GatewayError code, string message)
+        {
+            return new Error(unchecked((uint)code), message);
+        }
+
+        /// <summary>
+        /// Loads a system definition file and, if asked, deploys it: its channels take their initial values.
+        /// </summary>
+        public Error Load(string path, bool deploy, string[] filteredTargets)
+        {
+            if (!File.Exists(path))
+            {
+                return new Error(ClientErrors.kPathNotFound, path);
+            }
+            SystemDefinition definition;
+            try
+            {
+                definition = SystemDefinition.Load(path);
+            }
+            catch (FormatException ex)
+            {
+                return Fail(GatewayError.InvalidSystemDefinition, ex.Message);
+            }
+            string fullPath = Path.GetFullPath(path);
+            if (!deploy && DeployedPath != fullPath)
+            {
+                return new Error(ClientErrors.kSystemNotDeployed, path + " is not deployed on the targets.");
+            }
+            string[] targets = definition.OfType("Target").Select(t => t.Name)
+                .Where(t => filteredTargets == null || filteredTargets.Length == 0 || filteredTargets.Contains(t)).ToArray();
+            if (deploy || Definition == null)
+            {
+                Values.Clear();
+                foreach (SystemNode channel in definition.OfType("Channel"))
+                {
+                    Values.Add(channel.Path, new DataArray(channel.InitialValue));
+                }
+            }
+            Definition = definition;
+            DeployedPath = fullPath;
+            SystemDefinitionPath = fullPath;
+            using (var md5 = MD5.Create())
+            {
+                Md5 = BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(path))).Replace("-", string.Empty);
+            }
+            Targets.Clear();
+            foreach (string target in targets)
+            {
+                Targets.Add(target, TargetState.Running);
+            }
+            Connected = true;
+            return Error.NoError;
+        }
+
+        public void Disconnect(bool undeploy)
+        {
+            Connected = false;
+            foreach (string target in Targets.Keys.ToArray())
+            {
+                Targets[target] = TargetState.Disconnected;
+            }
+            if (undeploy)
+            {
+                DeployedPath = null;
+            }
+        }
+
+        /// <summary>
+        /// Finds a channel by its path or its alias; a null channel comes with the error.
+        /// </summary>
+        public Error FindChannel(string name, out string channelPath)
+        {
+            channelPath = null;
+            if (!Connected)
+            {
+                return new Error(ClientErrors.kSystemNotDeployed, "No system is deployed.");
+            }
+            SystemNode node;
+            if (!Definition.Nodes.TryGetValue(name, out node) && !Definition.Nodes.TryGetValue("Aliases/" + name, out node))
+            {
+                return Fail(GatewayError.UnknownNode, "Unknown channel: " + name);
+            }
+            channelPath = node.AliasOf ?? node.Path;
+            if (!Values.ContainsKey(channelPath))
+            {
+                channelPath = null;
+                return Fail(GatewayError.UnknownNode, "Not a channel: " + name);
+            }
+            return Error.NoError;
+        }
+    }
+}
