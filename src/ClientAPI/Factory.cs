@@ -9,5 +9,10 @@ namespace NationalInstruments.VeriStand.ClientAPI
         {
             return WorkspaceAggregator.Create(address);
         }
+
+        public IChannelMonitor GetIChannelMonitor(string address)
+        {
+            return WorkspaceAggregator.GetChannelMonitor(address);
+        }
     }
 }

@@ -24,6 +24,14 @@ namespace NationalInstruments.VeriStand.Contracts
     [DataContract]
     public class LogInfoType
     {
+        [DataMember]
+        public string FilePath { get; set; }
+
+        [DataMember]
+        public string[] Channels { get; set; }
+
+        [DataMember]
+        public double Rate { get; set; }
     }
 
     /// <summary>

@@ -1,7 +1,11 @@
 // Part of the stand-in for the VeriStand Gateway: its data server ("DataServer"), answered from the system in memory.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.ServiceModel;
+using System.Threading;
 using NationalInstruments.VeriStand.ClientAPI;
 using NationalInstruments.VeriStand.Contracts;
 
@@ -12,6 +16,9 @@ namespace NationalInstruments.VeriStand.Gateway
     {
         private readonly GatewaySystem _system;
         private readonly Subscribers<IDataServiceStatusCallback> _clients = new Subscribers<IDataServiceStatusCallback>();
+        private readonly Dictionary<long, string[]> _udpStreams = new Dictionary<long, string[]>();
+        private readonly Dictionary<string, WorkspaceLog> _logs = new Dictionary<string, WorkspaceLog>();
+        private long _lastStreamId;
 
         public DataServer(GatewaySystem system)
         {
@@ -31,7 +38,6 @@ namespace NationalInstruments.VeriStand.Gateway
         public void Dispose()
         {
             _clients.Notify(c => c.OnServiceClosing());
-            _clients.Dispose();
         }
 
         private void NotifyStates(bool connected)
@@ -51,13 +57,44 @@ namespace NationalInstruments.VeriStand.Gateway
         {
             lock (_system.Lock)
             {
+                EndSessions();
                 Error e = _system.Load(file_path, deploy, filteredTargets);
-                if (!e.IsError)
+                if (e.IsError)
                 {
-                    _system.WorkspaceFile = workspaceFile;
-                    NotifyStates(true);
+                    _clients.Notify(c => c.OnGatewayErrorNotification(e));
+                    return e;
                 }
+                _system.WorkspaceFile = workspaceFile;
+                NotifyStates(true);
+                _clients.Notify(c => c.OnGatewayStatusNotification((deploy ? "Deployed " : "Connected to ") + _system.SystemDefinitionPath));
                 return e;
+            }
+        }
+
+        // Streams and logs end when the system they run on is taken down or replaced.
+        private void EndSessions()
+        {
+            _udpStreams.Clear();
+            foreach (WorkspaceLog log in _logs.Values)
+            {
+                log.Dispose();
+            }
+            _logs.Clear();
+        }
+
+        public Error RestartEngine(string ip, string os)
+        {
+            lock (_system.Lock)
+            {
+                _clients.Notify(c => c.OnGatewayStatusNotification("Restarting the VeriStand engine on " + ip + " (" + os + ")"));
+                if (_system.Connected)
+                {
+                    EndSessions();
+                    _system.Disconnect(false);
+                    NotifyStates(false);
+                }
+                _clients.Notify(c => c.OnGatewayStatusNotification("The VeriStand engine on " + ip + " restarted"));
+                return Error.NoError;
             }
         }
 
@@ -103,6 +140,7 @@ namespace NationalInstruments.VeriStand.Gateway
                 {
                     return GatewaySystem.Fail(GatewayError.WrongPassword, "The connection is locked with another password.");
                 }
+                EndSessions();
                 _system.Disconnect(undeploy);
                 NotifyStates(false);
                 return Error.NoError;
@@ -233,6 +271,7 @@ namespace NationalInstruments.VeriStand.Gateway
                 {
                     _system.Values[paths[i]].Value = (double[])values[i].Value.Clone();
                 }
+                _system.RaiseChannelsChanged(paths);
                 return Error.NoError;
             }
         }
@@ -335,11 +374,10 @@ namespace NationalInstruments.VeriStand.Gateway
             return GatewaySystem.Fail(GatewayError.NotSupported, "The stand-in gateway does not serve this call yet.");
         }
 
-        public Error StartDataLogging(string configuration_name, LogInfoType logging_configuration) => NotSupported();
-
-        public Error StopDataLogging(string configuration_name) => NotSupported();
-
-        public Error RestartEngine(string ip, string os) => NotSupported();
+        // A UDP packet carries a header and, for each channel, its id and value; it fits one Ethernet frame.
+        private const int UdpPayloadSize = 1472;
+        private const int UdpHeaderSize = 16;
+        private const int UdpChannelSize = 12;
 
         public Error DeployUDPChannelStreamSession(string[] channels, double maxRate, bool multicast, ushort clientPort, byte byteOrder,
             out string address, out ushort port, out int max_packet_size, out int[] channel_ids, out int[] packet_ids, out long[] streamIds)
@@ -347,12 +385,145 @@ namespace NationalInstruments.VeriStand.Gateway
             address = string.Empty;
             port = 0;
             max_packet_size = 0;
-            channel_ids = packet_ids = new int[0];
+            channel_ids = new int[channels.Length];
+            packet_ids = new int[channels.Length];
             streamIds = new long[0];
-            return NotSupported();
+            lock (_system.Lock)
+            {
+                var paths = new string[channels.Length];
+                for (int i = 0; i < channels.Length; i++)
+                {
+                    Error e = _system.FindChannel(channels[i], out paths[i]);
+                    if (e.IsError)
+                    {
+                        return e;
+                    }
+                }
+                List<string> all = _system.Definition.OfType("Channel").Select(n => n.Path).ToList();
+                int perPacket = (UdpPayloadSize - UdpHeaderSize) / UdpChannelSize;
+                streamIds = new long[(channels.Length + perPacket - 1) / perPacket];
+                for (int p = 0; p < streamIds.Length; p++)
+                {
+                    streamIds[p] = ++_lastStreamId;
+                    _udpStreams.Add(streamIds[p], paths.Skip(p * perPacket).Take(perPacket).ToArray());
+                }
+                for (int i = 0; i < channels.Length; i++)
+                {
+                    channel_ids[i] = all.IndexOf(paths[i]);
+                    packet_ids[i] = (int)streamIds[i / perPacket];
+                }
+                max_packet_size = UdpHeaderSize + Math.Min(channels.Length, perPacket) * UdpChannelSize;
+                long first = streamIds.Length > 0 ? streamIds[0] : 0;
+                port = clientPort != 0 ? clientPort : (ushort)(49152 + first % 16384);
+                // The stream comes from the gateway, or from a multicast group the gateway picks for it.
+                address = multicast ? string.Format(CultureInfo.InvariantCulture, "239.255.{0}.{1}", (first >> 8) & 255, first & 255) : _system.Address;
+                return Error.NoError;
+            }
         }
 
-        public Error UndeployUDPChannelStreamSession(long[] streamIds) => NotSupported();
+        public Error UndeployUDPChannelStreamSession(long[] streamIds)
+        {
+            lock (_system.Lock)
+            {
+                if (streamIds == null || !streamIds.All(_udpStreams.ContainsKey))
+                {
+                    return new Error(ErrorCode.UnknownSession);
+                }
+                foreach (long id in streamIds)
+                {
+                    _udpStreams.Remove(id);
+                }
+                return Error.NoError;
+            }
+        }
+
+        public Error StartDataLogging(string configuration_name, LogInfoType logging_configuration)
+        {
+            lock (_system.Lock)
+            {
+                string[] names = logging_configuration.Channels ?? new string[0];
+                var paths = new string[names.Length];
+                for (int i = 0; i < names.Length; i++)
+                {
+                    Error e = _system.FindChannel(names[i], out paths[i]);
+                    if (e.IsError)
+                    {
+                        return e;
+                    }
+                }
+                if (_logs.ContainsKey(configuration_name) || names.Length == 0 || !(logging_configuration.Rate > 0))
+                {
+                    return GatewaySystem.Fail(GatewayError.InvalidLogging, "A logging configuration needs a new name, channels and a rate above 0.");
+                }
+                try
+                {
+                    _logs.Add(configuration_name, new WorkspaceLog(_system, logging_configuration.FilePath, names, paths, logging_configuration.Rate));
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException)
+                {
+                    return new Error(ex);
+                }
+                return Error.NoError;
+            }
+        }
+
+        public Error StopDataLogging(string configuration_name)
+        {
+            lock (_system.Lock)
+            {
+                WorkspaceLog log;
+                if (!_logs.TryGetValue(configuration_name, out log))
+                {
+                    return GatewaySystem.Fail(GatewayError.InvalidLogging, "No logging configuration runs under the name " + configuration_name);
+                }
+                _logs.Remove(configuration_name);
+                log.Dispose();
+                return Error.NoError;
+            }
+        }
+
+        /// <summary>
+        /// A running logging configuration: a tab-separated text file with a row of the channels' values
+        /// at each tick of its rate, and a last row when it stops.
+        /// </summary>
+        private sealed class WorkspaceLog : IDisposable
+        {
+            private readonly GatewaySystem _system;
+            private readonly StreamWriter _writer;
+            private readonly string[] _paths;
+            private readonly Timer _timer;
+            private readonly DateTime _start = DateTime.UtcNow;
+            private bool _stopped;
+
+            public WorkspaceLog(GatewaySystem system, string filePath, string[] names, string[] paths, double rate)
+            {
+                _system = system;
+                _paths = paths;
+                _writer = new StreamWriter(filePath);
+                _writer.WriteLine("Time\t" + string.Join("\t", names));
+                _timer = new Timer(state => WriteRow(), null, 0, (int)Math.Max(1, 1000 / rate));
+            }
+
+            private void WriteRow()
+            {
+                lock (_system.Lock)
+                {
+                    if (!_stopped)
+                    {
+                        IEnumerable<string> values = _paths.Select(p => string.Join(" ", _system.Values[p].Value.Select(v => v.ToString("R", CultureInfo.InvariantCulture))));
+                        _writer.WriteLine((DateTime.UtcNow - _start).TotalSeconds.ToString("F3", CultureInfo.InvariantCulture) + "\t" + string.Join("\t", values));
+                    }
+                }
+            }
+
+            public void Dispose()
+            {
+                _timer.Dispose();
+                WriteRow();
+                _stopped = true;
+                _writer.Dispose();
+            }
+        }
 
         public Error ReserveStimulusProfileManager(out uint taskID)
         {

@@ -1,5 +1,7 @@
 // Stand-in for the VeriStand Gateway: hosts, over net.tcp at one address, one WCF service per client class of the
 // library, all answered from one system kept in memory, and the HTTP service locator that tells their ports.
+// Mono cannot share a net.tcp port between services, so each service of a location takes the next port after the
+// location's port in the settings, and clients learn it from the locator.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -29,10 +31,16 @@ namespace NationalInstruments.VeriStand.Gateway
             _configuration.ReadConfiguration();
             var system = new GatewaySystem(address);
             Host<IDataServices2>(new DataServer(system), "DataServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
+            Host<IChannelServices>(new ChannelServer(system), "ChannelServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
         }
 
-        private void Host<TContract>(object service, string serviceName, string uriBase, int port)
+        private void Host<TContract>(object service, string serviceName, string uriBase, int locationPort)
         {
+            int port = locationPort;
+            while (_ports.ContainsValue(port))
+            {
+                port++;
+            }
             ChannelBindingSettings settings = _configuration.TcpBinding;
             var binding = new NetTcpBinding(SecurityMode.None)
             {

@@ -18,6 +18,7 @@ namespace NationalInstruments.VeriStand.Gateway
         SizeMismatch = -307702,
         InvalidSystemDefinition = -307703,
         NotSupported = -307704,
+        InvalidLogging = -307705,
     }
 
     /// <summary>
@@ -37,6 +38,16 @@ namespace NationalInstruments.VeriStand.Gateway
         public string Password = string.Empty;
         public readonly Dictionary<string, TargetState> Targets = new Dictionary<string, TargetState>();
         public readonly Dictionary<string, DataArray> Values = new Dictionary<string, DataArray>();
+
+        /// <summary>
+        /// Raised, under the lock, with the paths of the channels that were set.
+        /// </summary>
+        public event Action<string[]> ChannelsChanged;
+
+        public void RaiseChannelsChanged(string[] paths)
+        {
+            ChannelsChanged?.Invoke(paths);
+        }
 
         public GatewaySystem(string address)
         {

@@ -1,31 +1,17 @@
-// Part of the stand-in for the VeriStand Gateway: the clients a service calls back, in the order of the events.
+// Part of the stand-in for the VeriStand Gateway: the clients a service calls back.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ServiceModel;
-using System.Threading;
 
 namespace NationalInstruments.VeriStand.Gateway
 {
     /// <summary>
-    /// The callback channels of the clients of one service. Events go out on one thread, in order;
-    /// a client whose channel fails is dropped.
+    /// The callback channels of the clients of one service. Events go out one at a time, in order, on the thread
+    /// that raises them; a client whose channel fails is dropped.
     /// </summary>
-    internal class Subscribers<T> : IDisposable where T : class
+    internal class Subscribers<T> where T : class
     {
         private readonly List<T> _callbacks = new List<T>();
-        private readonly BlockingCollection<Action> _queue = new BlockingCollection<Action>();
-
-        public Subscribers()
-        {
-            new Thread(() =>
-            {
-                foreach (Action send in _queue.GetConsumingEnumerable())
-                {
-                    send();
-                }
-            }) { IsBackground = true }.Start();
-        }
 
         public static T Current => OperationContext.Current.GetCallbackChannel<T>();
 
@@ -50,17 +36,15 @@ namespace NationalInstruments.VeriStand.Gateway
 
         public void Notify(Action<T> send)
         {
-            T[] callbacks;
             lock (_callbacks)
             {
-                callbacks = _callbacks.ToArray();
+                Send(_callbacks.ToArray(), send);
             }
-            Send(callbacks, send);
         }
 
         public void Send(IEnumerable<T> callbacks, Action<T> send)
         {
-            _queue.Add(() =>
+            lock (_callbacks)
             {
                 foreach (T callback in callbacks)
                 {
@@ -70,15 +54,10 @@ namespace NationalInstruments.VeriStand.Gateway
                     }
                     catch (Exception)
                     {
-                        Remove(callback);
+                        _callbacks.Remove(callback);
                     }
                 }
-            });
-        }
-
-        public void Dispose()
-        {
-            _queue.CompleteAdding();
+            }
         }
     }
 }

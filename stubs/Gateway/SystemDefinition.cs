@@ -9,7 +9,7 @@ using NationalInstruments.VeriStand.ClientAPI;
 namespace NationalInstruments.VeriStand.Gateway
 {
     /// <summary>
-    /// A node of a system definition: a target, a section, a channel or an alias.
+    /// A node of a system definition: a target, a section, a channel, a waveform or an alias.
     /// </summary>
     internal class SystemNode
     {
@@ -66,6 +66,9 @@ namespace NationalInstruments.VeriStand.Gateway
                         case "vector":
                             node.Type = "Channel";
                             node.InitialValue = ParseVector(value);
+                            break;
+                        case "waveform":
+                            node.Type = "Waveform";
                             break;
                         case "alias":
                             node.Type = "Alias";

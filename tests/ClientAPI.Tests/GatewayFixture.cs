@@ -11,7 +11,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
     public sealed class GatewayFixture : IDisposable
     {
         public const string Address = "127.0.0.1";
-        public static readonly string SampleSystemDefinition = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sample.sysdef");
+        public static readonly string SampleSystemDefinition = Path.Combine(Path.GetDirectoryName(typeof(GatewayFixture).Assembly.Location), "Sample.sysdef");
         private readonly GatewayHost _host = new GatewayHost(Address);
 
         public GatewayFixture()
