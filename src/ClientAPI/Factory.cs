@@ -14,5 +14,15 @@ namespace NationalInstruments.VeriStand.ClientAPI
         {
             return WorkspaceAggregator.GetChannelMonitor(address);
         }
+
+        public IChannelFault GetIChannelFault(string address)
+        {
+            return new ChannelFaultImpl(address);
+        }
+
+        public ICustomDevice GetICustomDevice(string device_path, string address)
+        {
+            return new CustomDeviceImpl(device_path, address);
+        }
     }
 }

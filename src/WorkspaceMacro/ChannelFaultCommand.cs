@@ -38,7 +38,7 @@ namespace NationalInstruments.VeriStand.WorkspaceMacro
             return new ChannelFaultCommand { Item = args };
         }
 
-        public static ChannelFaultCommand ClearMulipleFaults(string[] channelNames)
+        public static ChannelFaultCommand ClearMultipleFaults(string[] channelNames)
         {
             return new ChannelFaultCommand { Item = new ChannelFaultCommandClearMultipleFaults { ChannelNames = (string[])channelNames.Clone() } };
         }

@@ -10,32 +10,15 @@ using NationalInstruments.VeriStand.Contracts;
 namespace NationalInstruments.VeriStand.Gateway
 {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true)]
-    internal class ChannelServer : IChannelServices, IDisposable
+    internal class ChannelServer : GatewayService<IChannelServiceStatusCallback>, IChannelServices
     {
-        private readonly GatewaySystem _system;
-        private readonly Subscribers<IChannelServiceStatusCallback> _clients = new Subscribers<IChannelServiceStatusCallback>();
         private readonly Dictionary<string, KeyValuePair<IChannelServiceStatusCallback, HashSet<string>>> _monitors =
             new Dictionary<string, KeyValuePair<IChannelServiceStatusCallback, HashSet<string>>>();
 
         public ChannelServer(GatewaySystem system)
+            : base(system)
         {
-            _system = system;
             _system.ChannelsChanged += OnChannelsChanged;
-        }
-
-        public void SubscribeServiceClosingEvt()
-        {
-            _clients.Add(Subscribers<IChannelServiceStatusCallback>.Current);
-        }
-
-        public void UnsubscribeServiceClosingEvt()
-        {
-            _clients.Remove(Subscribers<IChannelServiceStatusCallback>.Current);
-        }
-
-        public void Dispose()
-        {
-            _clients.Notify(c => c.OnServiceClosing());
         }
 
         public Error RegisterChannelValueMonitor(string channelName)
@@ -79,7 +62,7 @@ namespace NationalInstruments.VeriStand.Gateway
                     string path;
                     if (!_system.FindChannel(name, out path).IsError && paths.Contains(path))
                     {
-                        changes.Add(name, new DataArray(_system.Values[path]));
+                        changes.Add(name, _system.Read(path));
                     }
                 }
                 if (changes.Count > 0)

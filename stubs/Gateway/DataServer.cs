@@ -12,32 +12,15 @@ using NationalInstruments.VeriStand.Contracts;
 namespace NationalInstruments.VeriStand.Gateway
 {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true)]
-    internal class DataServer : IDataServices2, IDisposable
+    internal class DataServer : GatewayService<IDataServiceStatusCallback>, IDataServices2
     {
-        private readonly GatewaySystem _system;
-        private readonly Subscribers<IDataServiceStatusCallback> _clients = new Subscribers<IDataServiceStatusCallback>();
         private readonly Dictionary<long, string[]> _udpStreams = new Dictionary<long, string[]>();
         private readonly Dictionary<string, WorkspaceLog> _logs = new Dictionary<string, WorkspaceLog>();
         private long _lastStreamId;
 
         public DataServer(GatewaySystem system)
+            : base(system)
         {
-            _system = system;
-        }
-
-        public void SubscribeServiceClosingEvt()
-        {
-            _clients.Add(Subscribers<IDataServiceStatusCallback>.Current);
-        }
-
-        public void UnsubscribeServiceClosingEvt()
-        {
-            _clients.Remove(Subscribers<IDataServiceStatusCallback>.Current);
-        }
-
-        public void Dispose()
-        {
-            _clients.Notify(c => c.OnServiceClosing());
         }
 
         private void NotifyStates(bool connected)
@@ -222,7 +205,7 @@ namespace NationalInstruments.VeriStand.Gateway
                         values = new DataArray[0];
                         return e;
                     }
-                    values[i] = new DataArray(_system.Values[path]);
+                    values[i] = _system.Read(path);
                 }
                 return Error.NoError;
             }
@@ -489,7 +472,7 @@ namespace NationalInstruments.VeriStand.Gateway
         private sealed class WorkspaceLog : IDisposable
         {
             private readonly GatewaySystem _system;
-            private readonly StreamWriter _writer;
+                private readonly StreamWriter _writer;
             private readonly string[] _paths;
             private readonly Timer _timer;
             private readonly DateTime _start = DateTime.UtcNow;
@@ -510,7 +493,7 @@ namespace NationalInstruments.VeriStand.Gateway
                 {
                     if (!_stopped)
                     {
-                        IEnumerable<string> values = _paths.Select(p => string.Join(" ", _system.Values[p].Value.Select(v => v.ToString("R", CultureInfo.InvariantCulture))));
+                        IEnumerable<string> values = _paths.Select(p => string.Join(" ", _system.Read(p).Value.Select(v => v.ToString("R", CultureInfo.InvariantCulture))));
                         _writer.WriteLine((DateTime.UtcNow - _start).TotalSeconds.ToString("F3", CultureInfo.InvariantCulture) + "\t" + string.Join("\t", values));
                     }
                 }

@@ -32,6 +32,8 @@ namespace NationalInstruments.VeriStand.Gateway
             var system = new GatewaySystem(address);
             Host<IDataServices2>(new DataServer(system), "DataServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<IChannelServices>(new ChannelServer(system), "ChannelServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
+            Host<IFaultServices>(new FaultServer(system), "FaultServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
+            Host<ICustomDeviceServices>(new CustomDeviceServer(system), "CustomDeviceServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
         }
 
         private void Host<TContract>(object service, string serviceName, string uriBase, int locationPort)

@@ -38,6 +38,7 @@ namespace NationalInstruments.VeriStand.Gateway
         public string Password = string.Empty;
         public readonly Dictionary<string, TargetState> Targets = new Dictionary<string, TargetState>();
         public readonly Dictionary<string, DataArray> Values = new Dictionary<string, DataArray>();
+        public readonly Dictionary<string, double> Faults = new Dictionary<string, double>();
 
         /// <summary>
         /// Raised, under the lock, with the paths of the channels that were set.
@@ -87,6 +88,7 @@ namespace NationalInstruments.VeriStand.Gateway
             if (deploy || Definition == null)
             {
                 Values.Clear();
+                Faults.Clear();
                 foreach (SystemNode channel in definition.OfType("Channel"))
                 {
                     Values.Add(channel.Path, new DataArray(channel.InitialValue));
@@ -119,6 +121,38 @@ namespace NationalInstruments.VeriStand.Gateway
             {
                 DeployedPath = null;
             }
+        }
+
+        /// <summary>
+        /// What a channel reads: its fault value while it is faulted, otherwise the value last set.
+        /// </summary>
+        public DataArray Read(string channelPath)
+        {
+            var value = new DataArray(Values[channelPath]);
+            double fault;
+            if (Faults.TryGetValue(channelPath, out fault))
+            {
+                value.Value = value.Value.Select(v => fault).ToArray();
+            }
+            return value;
+        }
+
+        /// <summary>
+        /// Finds a node of the given type by its path; a null node comes with the error.
+        /// </summary>
+        public Error FindNode(string path, string type, out SystemNode node)
+        {
+            node = null;
+            if (!Connected)
+            {
+                return new Error(ClientErrors.kSystemNotDeployed, "No system is deployed.");
+            }
+            if (!Definition.Nodes.TryGetValue(path ?? string.Empty, out node) || node.Type != type)
+            {
+                node = null;
+                return Fail(GatewayError.UnknownNode, "Unknown " + type + ": " + path);
+            }
+            return Error.NoError;
         }
 
         /// <summary>

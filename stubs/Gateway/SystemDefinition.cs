@@ -9,7 +9,7 @@ using NationalInstruments.VeriStand.ClientAPI;
 namespace NationalInstruments.VeriStand.Gateway
 {
     /// <summary>
-    /// A node of a system definition: a target, a section, a channel, a waveform or an alias.
+    /// A node of a system definition: a target, a section, a channel, a waveform, a custom device or an alias.
     /// </summary>
     internal class SystemNode
     {
@@ -69,6 +69,9 @@ namespace NationalInstruments.VeriStand.Gateway
                             break;
                         case "waveform":
                             node.Type = "Waveform";
+                            break;
+                        case "device":
+                            node.Type = "CustomDevice";
                             break;
                         case "alias":
                             node.Type = "Alias";

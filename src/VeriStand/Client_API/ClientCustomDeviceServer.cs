@@ -14,7 +14,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
 
         public void InitializeServer(string address)
         {
-            this.InitializeChannel("CustomDeviceServer", address, ServerServiceLocation.ServerManager);
+            this.InitializeChannel("CustomDeviceServer", address, ServerServiceLocation.VeriStandServer);
         }
 
         public Error SendMessage(string device_path, string command, byte[] data, uint timeout, out byte[] response)

@@ -16,7 +16,7 @@ internal class ClientFaultServer : ServiceClient<Contracts.IFaultServices>, Cont
 
     public void InitializeServer(string address)
     {
-        InitializeChannel("FaultServer", address, Contracts.ServerServiceLocation.Local);
+        InitializeChannel("FaultServer", address, Contracts.ServerServiceLocation.VeriStandServer);
     }
 
     public Error GetFaultList(out string[] channels, out double[] values)

@@ -498,7 +498,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
             {
                 if (!_r._recordMode)
                     return;
-                CommandBase wsCmd = ChannelFaultCommand.ClearMulipleFaults(channelNames);
+                CommandBase wsCmd = ChannelFaultCommand.ClearMultipleFaults(channelNames);
                 _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
                 wsCmd.Accept(_r);
             }
