@@ -31,13 +31,6 @@ namespace NationalInstruments.VeriStand.ClientAPI
 	Paused = 2,
   }
 
-  public enum ScaleType
-  {
-	Polynomial = 0,
-	Thermocouple = 1,
-	None = 2,
-  }
-
   public enum SequenceState
   {
 	Idle = 0,
@@ -76,25 +69,5 @@ namespace NationalInstruments.VeriStand.ClientAPI
 	Idle = 2,
 	Disabled = 3,
 	Connecting = 4,
-  }
-
-  public enum TemperatureUnits
-  {
-	C = 0,
-	F = 1,
-	K = 2,
-	R = 3,
-  }
-
-  public enum ThermocoupleType
-  {
-	B = 0,
-	E = 1,
-	J = 2,
-	K = 3,
-	R = 4,
-	S = 5,
-	T = 6,
-	N = 7,
   }
 }

@@ -1,3 +1,5 @@
+using System;
+
 namespace NationalInstruments.VeriStand.ClientAPI
 {
     /// <summary>
@@ -23,6 +25,17 @@ namespace NationalInstruments.VeriStand.ClientAPI
         public ICustomDevice GetICustomDevice(string device_path, string address)
         {
             return new CustomDeviceImpl(device_path, address);
+        }
+
+        public ICalibration2 GetICalibration2(string address)
+        {
+            return new CalibrationImpl2(address);
+        }
+
+        [Obsolete("ICalibration is obsolete in NI VeriStand 2012 and later. Use GetICalibration2 instead.")]
+        public ICalibration GetICalibration(string address)
+        {
+            return new CalibrationImpl(address);
         }
     }
 }

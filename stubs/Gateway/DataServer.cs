@@ -467,7 +467,7 @@ namespace NationalInstruments.VeriStand.Gateway
 
         /// <summary>
         /// A running logging configuration: a tab-separated text file with a row of the channels' values
-        /// at each tick of its rate, and a last row when it stops.
+        /// when it starts, at each tick of its rate, and when it stops.
         /// </summary>
         private sealed class WorkspaceLog : IDisposable
         {
@@ -484,7 +484,9 @@ namespace NationalInstruments.VeriStand.Gateway
                 _paths = paths;
                 _writer = new StreamWriter(filePath);
                 _writer.WriteLine("Time\t" + string.Join("\t", names));
-                _timer = new Timer(state => WriteRow(), null, 0, (int)Math.Max(1, 1000 / rate));
+                WriteRow();
+                int period = (int)Math.Max(1, 1000 / rate);
+                _timer = new Timer(state => WriteRow(), null, period, period);
             }
 
             private void WriteRow()

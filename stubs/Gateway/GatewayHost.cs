@@ -25,14 +25,16 @@ namespace NationalInstruments.VeriStand.Gateway
         private readonly HttpListener _locator = new HttpListener();
         private readonly string _address;
 
-        public GatewayHost(string address)
+        public GatewayHost(string address, bool legacyCalibration = false)
         {
             _address = address;
             _configuration.ReadConfiguration();
-            var system = new GatewaySystem(address);
+            var system = new GatewaySystem(address) { LegacyCalibration = legacyCalibration };
             Host<IDataServices2>(new DataServer(system), "DataServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<IChannelServices>(new ChannelServer(system), "ChannelServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<IFaultServices>(new FaultServer(system), "FaultServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
+            Host<ICalibrationServices2>(new CalibrationServer2(system), "CalibrationServer2", _configuration.ServerURIBase, _configuration.ServerPortNumber);
+            Host<ICalibrationServices>(new CalibrationServer(system), "CalibrationServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<ICustomDeviceServices>(new CustomDeviceServer(system), "CustomDeviceServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
         }
 

@@ -39,6 +39,8 @@ namespace NationalInstruments.VeriStand.Gateway
         public readonly Dictionary<string, TargetState> Targets = new Dictionary<string, TargetState>();
         public readonly Dictionary<string, DataArray> Values = new Dictionary<string, DataArray>();
         public readonly Dictionary<string, double> Faults = new Dictionary<string, double>();
+        public readonly Dictionary<string, double[]> Calibrations = new Dictionary<string, double[]>();
+        public bool LegacyCalibration;
 
         /// <summary>
         /// Raised, under the lock, with the paths of the channels that were set.
@@ -89,6 +91,7 @@ namespace NationalInstruments.VeriStand.Gateway
             {
                 Values.Clear();
                 Faults.Clear();
+                Calibrations.Clear();
                 foreach (SystemNode channel in definition.OfType("Channel"))
                 {
                     Values.Add(channel.Path, new DataArray(channel.InitialValue));
@@ -124,11 +127,17 @@ namespace NationalInstruments.VeriStand.Gateway
         }
 
         /// <summary>
-        /// What a channel reads: its fault value while it is faulted, otherwise the value last set.
+        /// What a channel reads: its fault value while it is faulted, otherwise the value last set (its raw value)
+        /// through its calibration polynomial c0 + c1 x + c2 x^2 + ... while it has one.
         /// </summary>
         public DataArray Read(string channelPath)
         {
             var value = new DataArray(Values[channelPath]);
+            double[] c;
+            if (Calibrations.TryGetValue(channelPath, out c))
+            {
+                value.Value = value.Value.Select(x => c.Reverse().Aggregate(0.0, (sum, ci) => sum * x + ci)).ToArray();
+            }
             double fault;
             if (Faults.TryGetValue(channelPath, out fault))
             {

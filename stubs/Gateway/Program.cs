@@ -8,9 +8,9 @@ namespace NationalInstruments.VeriStand.Gateway
     {
         private static int Main(string[] args)
         {
-            if (args.Length != 1)
+            if (args.Length < 1 || args.Length > 2 || (args.Length == 2 && args[1] != "--legacy-calibration"))
             {
-                Console.Error.WriteLine("usage: Gateway.exe <address to listen on, e.g. 127.0.0.1>");
+                Console.Error.WriteLine("usage: Gateway.exe <address to listen on, e.g. 127.0.0.1> [--legacy-calibration]");
                 return 2;
             }
             var stop = new ManualResetEvent(false);
@@ -19,7 +19,7 @@ namespace NationalInstruments.VeriStand.Gateway
                 e.Cancel = true;
                 stop.Set();
             };
-            using (var host = new GatewayHost(args[0]))
+            using (var host = new GatewayHost(args[0], args.Length == 2))
             {
                 host.Start();
                 Console.WriteLine("VeriStand Gateway stand-in listening on " + args[0] + ". Ctrl+C stops it.");

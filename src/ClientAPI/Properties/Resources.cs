@@ -6,5 +6,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.Properties
     internal static class Resources
     {
         internal static string NotARegisteredCallback => "The callback is not registered for this channel.";
+
+        internal static string CoefficientsOutOfRange => "A calibration has at most 10 coefficients.";
     }
 }

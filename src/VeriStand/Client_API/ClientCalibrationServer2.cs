@@ -12,7 +12,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
 
         public void InitializeServer(string address)
         {
-            this.InitializeChannel("CalibrationServer2", address, ServerServiceLocation.ServerManager);
+            this.InitializeChannel("CalibrationServer2", address, ServerServiceLocation.VeriStandServer);
         }
 
         public Error GetCalibration(string channelName, out double[] coefficients)

@@ -44,10 +44,10 @@ namespace NationalInstruments.VeriStand.ClientAPI
          catch (Exception e)
          {
             error = new Error(e);
-            scaleType = ScaleType.Polynomial;
+            scaleType = ScaleType.POLY;
             coefficients = new double[0];
-            thermocoupleType = ThermocoupleType.B;
-            units = TemperatureUnits.C;
+            thermocoupleType = ThermocoupleType.TYPE_B;
+            units = TemperatureUnits.DEGC;
             cjcType = CJCType.ICSensor;
             cjcChannelName = String.Empty;
             offset = scale = 0.0;
@@ -59,7 +59,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
       {
          try
          {
-            return _server.SetCalibration(channelName, (UInt16)ScaleType.Polynomial, coefficients, (UInt16)ThermocoupleType.B, (UInt16)TemperatureUnits.C, (UInt16)CJCType.ICSensor, String.Empty, offset, scale);
+            return _server.SetCalibration(channelName, (UInt16)ScaleType.POLY, coefficients, (UInt16)ThermocoupleType.TYPE_B, (UInt16)TemperatureUnits.DEGC, (UInt16)CJCType.ICSensor, String.Empty, offset, scale);
          }
          catch (Exception e) { return new Error(e); }
       }
@@ -69,7 +69,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
          Error error;
          try
          {
-            error = _server.SetCalibration(channelName, (UInt16)ScaleType.Thermocouple, new double[0], (UInt16)thermocoupleType, (UInt16)units, (UInt16)cjcType, cjcChannelName, offset, scale);
+            error = _server.SetCalibration(channelName, (UInt16)ScaleType.THERMO, new double[0], (UInt16)thermocoupleType, (UInt16)units, (UInt16)cjcType, cjcChannelName, offset, scale);
             error = Error.NoError;
          }
          catch (Exception e){ error = new Error(e); }
@@ -81,7 +81,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
          Error error;
          try
          {
-            error = _server.SetCalibration(channelName, (UInt16)ScaleType.RemoveCalibration, new double[0], (UInt16)ThermocoupleType.B, (UInt16)TemperatureUnits.C, (UInt16)CJCType.ICSensor, String.Empty, 0.0, 0.0);
+            error = _server.SetCalibration(channelName, (UInt16)ScaleType.NONE, new double[0], (UInt16)ThermocoupleType.TYPE_B, (UInt16)TemperatureUnits.DEGC, (UInt16)CJCType.ICSensor, String.Empty, 0.0, 0.0);
             error = Error.NoError;
          }
          catch (Exception e){ error = new Error(e); }

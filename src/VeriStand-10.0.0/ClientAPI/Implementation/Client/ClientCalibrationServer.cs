@@ -1,7 +1,6 @@
 using NationalInstruments.VeriStand;
 using NationalInstruments.VeriStand.Contracts;
 using NationalInstruments.VeriStand.Data;
-using NationalInstruments.VeriStand.SystemStorage;
 using System;
 using System.ServiceModel;
 
