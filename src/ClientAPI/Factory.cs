@@ -27,6 +27,16 @@ namespace NationalInstruments.VeriStand.ClientAPI
             return new CustomDeviceImpl(device_path, address);
         }
 
+        public IAlarm GetIAlarm(string target, string alarmName, string address)
+        {
+            return new AlarmImpl(target, alarmName, address);
+        }
+
+        public IAlarmManager2 GetIAlarmManager2(string address)
+        {
+            return new AlarmManagerImpl(address);
+        }
+
         public ICalibration2 GetICalibration2(string address)
         {
             return new CalibrationImpl2(address);

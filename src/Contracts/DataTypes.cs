@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using NationalInstruments.VeriStand.ClientAPI;
 
 namespace NationalInstruments.VeriStand.Contracts
 {
@@ -81,5 +82,20 @@ namespace NationalInstruments.VeriStand.Contracts
 
         [DataMember]
         public byte Mode { get; set; }
+
+        [DataMember]
+        public string FullName { get; set; }
+
+        [DataMember]
+        public double Deadband { get; set; }
+
+        [DataMember]
+        public AlarmFlagData SetFlag { get; set; }
+
+        [DataMember]
+        public AlarmFlagData AcknowledgeFlag { get; set; }
+
+        [DataMember]
+        public AlarmFlagData ClearedFlag { get; set; }
     }
 }

@@ -9,7 +9,7 @@ using NationalInstruments.VeriStand.ClientAPI;
 namespace NationalInstruments.VeriStand.Gateway
 {
     /// <summary>
-    /// A node of a system definition: a target, a section, a channel, a waveform, a custom device or an alias.
+    /// A node of a system definition: a target, a section, a channel, a waveform, a custom device, an alarm or an alias.
     /// </summary>
     internal class SystemNode
     {
@@ -17,6 +17,7 @@ namespace NationalInstruments.VeriStand.Gateway
         public string Type;
         public DataArray InitialValue;
         public string AliasOf;
+        public Dictionary<string, string> Settings;
         public readonly List<SystemNode> Children = new List<SystemNode>();
 
         public string Name => Path.Substring(Path.LastIndexOf('/') + 1);
@@ -73,6 +74,11 @@ namespace NationalInstruments.VeriStand.Gateway
                         case "device":
                             node.Type = "CustomDevice";
                             break;
+                        case "alarm":
+                            node.Type = "Alarm";
+                            node.Settings = value.Split(';').Select(s => s.Split(new[] { '=' }, 2))
+                                .ToDictionary(kv => kv[0].Trim(), kv => kv[1].Trim());
+                            break;
                         case "alias":
                             node.Type = "Alias";
                             node.AliasOf = value;
@@ -81,7 +87,7 @@ namespace NationalInstruments.VeriStand.Gateway
                             throw new FormatException("unknown kind '" + kind + "'");
                     }
                 }
-                catch (Exception ex) when (ex is FormatException || ex is ArgumentNullException || ex is OverflowException)
+                catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is OverflowException || ex is IndexOutOfRangeException || ex is NullReferenceException)
                 {
                     throw new FormatException(string.Format("{0}, line {1}: {2}", path, number, ex.Message), ex);
                 }

@@ -7,6 +7,10 @@ namespace NationalInstruments.VeriStand.ClientAPI.Properties
     {
         internal static string NotARegisteredCallback => "The callback is not registered for this channel.";
 
+        internal static string AlarmChangeInvalidUnregistration => "The handler is not registered for changes of alarm {0} on target {1}.";
+
+        internal static string AlarmChangeUnregistrationFromEmptyDelegate => "No handler is registered for changes of alarm {0} on target {1}.";
+
         internal static string CoefficientsOutOfRange => "A calibration has at most 10 coefficients.";
     }
 }

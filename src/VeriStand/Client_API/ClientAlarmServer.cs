@@ -29,7 +29,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
 
         public void InitializeServer(string address)
         {
-            this.InitializeChannel("AlarmServer", address, ServerServiceLocation.ServerManager);
+            this.InitializeChannel("AlarmServer", address, ServerServiceLocation.VeriStandServer);
         }
 
         #endregion
