@@ -37,6 +37,11 @@ namespace NationalInstruments.VeriStand.ClientAPI
             return new AlarmManagerImpl(address);
         }
 
+        public IErrorProviding GetIErrorProviding(string address)
+        {
+            return new ErrorProvidingImpl(address);
+        }
+
         public ICalibration2 GetICalibration2(string address)
         {
             return new CalibrationImpl2(address);

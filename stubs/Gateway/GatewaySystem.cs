@@ -19,6 +19,7 @@ namespace NationalInstruments.VeriStand.Gateway
         InvalidSystemDefinition = -307703,
         NotSupported = -307704,
         InvalidLogging = -307705,
+        InvalidErrorProvider = -307706,
     }
 
     /// <summary>

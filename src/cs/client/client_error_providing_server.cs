@@ -11,7 +11,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
     {
         public void InitializeServer(string address)
         {
-            InitializeChannel("ErrorProvidingServer", address, Contracts.ServerServiceLocation.Local);
+            InitializeChannel("ErrorProvidingServer", address, Contracts.ServerServiceLocation.VeriStandServer);
         }
 
         #region Public functions
