@@ -41,7 +41,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
         }
 
         public Error(Exception ex)
-            : this(ex is VeriStandException ? ((VeriStandException)ex).Code : unchecked((uint)ex.HResult), ex.Message)
+            : this(ErrCode.CvtExcepToErrCode(ex), ex.Message)
         {
         }
 
@@ -128,6 +128,17 @@ namespace NationalInstruments.VeriStand.ClientAPI
         kFileTransferFailed = -307651,
         kSystemNotDeployed = -307652,
         kUnsecurePassword = -307653,
+    }
+
+    internal static class ErrCode
+    {
+        /// <summary>
+        /// The code of an exception: a VeriStandException's own code, otherwise its HRESULT.
+        /// </summary>
+        public static uint CvtExcepToErrCode(Exception ex)
+        {
+            return ex is VeriStandException ? ((VeriStandException)ex).Code : unchecked((uint)ex.HResult);
+        }
     }
 
     /// <summary>

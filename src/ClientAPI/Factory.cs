@@ -27,6 +27,16 @@ namespace NationalInstruments.VeriStand.ClientAPI
             return new CustomDeviceImpl(device_path, address);
         }
 
+        public IModelManager2 GetIModelManager2(string address)
+        {
+            return new ModelManagerImpl(address);
+        }
+
+        public IModel GetIModel(string address, string target, string modelPath)
+        {
+            return new ModelImpl(target, modelPath, address);
+        }
+
         public IAlarm GetIAlarm(string target, string alarmName, string address)
         {
             return new AlarmImpl(target, alarmName, address);

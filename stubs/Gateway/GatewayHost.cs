@@ -35,6 +35,7 @@ namespace NationalInstruments.VeriStand.Gateway
             Host<IFaultServices>(new FaultServer(system), "FaultServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<ICalibrationServices2>(new CalibrationServer2(system), "CalibrationServer2", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<ICalibrationServices>(new CalibrationServer(system), "CalibrationServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
+            Host<IModelServices2>(new ModelServer(system), "ModelServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<IAlarmServices2>(new AlarmServer(system), "AlarmServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<IErrorProvidingServices>(new ErrorProvidingServer(system), "ErrorProvidingServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<ICustomDeviceServices>(new CustomDeviceServer(system), "CustomDeviceServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);

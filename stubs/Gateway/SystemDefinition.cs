@@ -68,6 +68,17 @@ namespace NationalInstruments.VeriStand.Gateway
                             node.Type = "Channel";
                             node.InitialValue = ParseVector(value);
                             break;
+                        case "model":
+                            node.Type = "Model";
+                            break;
+                        case "parameter":
+                            node.Type = "Parameter";
+                            node.InitialValue = value.Contains(":") ? ParseVector(value) : Scalar(ParseNumber(value));
+                            break;
+                        case "signal":
+                            node.Type = "Signal";
+                            node.InitialValue = Scalar(ParseNumber(value));
+                            break;
                         case "waveform":
                             node.Type = "Waveform";
                             break;
@@ -116,6 +127,13 @@ namespace NationalInstruments.VeriStand.Gateway
             parent.Children.Add(node);
             Nodes.Add(nodePath, node);
             return node;
+        }
+
+        private static DataArray Scalar(double value)
+        {
+            var array = new DataArray();
+            array.FromDouble(value);
+            return array;
         }
 
         private static double ParseNumber(string text)

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.ServiceModel;
 using NationalInstruments.VeriStand.Contracts;
-using NationalInstruments.VeriStand.APIInterface;
 using NationalInstruments.VeriStand.ClientAPI.Properties;
 
 namespace NationalInstruments.VeriStand.ClientAPI
@@ -33,7 +32,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
     /// <param name="address">hostname or IP address where the server is located</param>
     public void InitializeServer(String address)
     {
-      InitializeChannel("ModelServer", address, ServerServiceLocation.SystemStorage);
+      InitializeChannel("ModelServer", address, ServerServiceLocation.VeriStandServer);
       _workspace = new Factory().GetIWorkspace2(address);
       _workspace.TargetStateChangeEvent += OnTargetStateChange;
     }

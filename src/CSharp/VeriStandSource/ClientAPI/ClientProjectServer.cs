@@ -12,7 +12,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
     public ClientProjectServer() { }
     public void InitializeServer(String address)
     {
-      InitializeChannel("ProjectServer", address, ServerServiceLocation.ProjectManager);
+      InitializeChannel("ProjectServer", address, ServerServiceLocation.VeriStandProject);
     }
     #endregion
     #region expose IProjectServices
