@@ -37,6 +37,16 @@ namespace NationalInstruments.VeriStand.ClientAPI
             return new ModelImpl(target, modelPath, address);
         }
 
+        public IStimulus2 GetIStimulus2(string address)
+        {
+            return new StimulusImpl(address);
+        }
+
+        public IProject GetIProject(string project_path, string username, string password, string address)
+        {
+            return new ProjectImpl(project_path, username, password, address);
+        }
+
         public IAlarm GetIAlarm(string target, string alarmName, string address)
         {
             return new AlarmImpl(target, alarmName, address);

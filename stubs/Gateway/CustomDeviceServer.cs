@@ -1,5 +1,6 @@
 // Part of the stand-in for the VeriStand Gateway: its custom-device server ("CustomDeviceServer"). The custom
-// devices of the system definition understand two commands: Echo answers the data, Reverse answers it backwards.
+// devices of the system definition, like the project server's tools, understand two commands: Echo answers the data,
+// Reverse answers it backwards.
 using System.Linq;
 using System.ServiceModel;
 using NationalInstruments.VeriStand.ClientAPI;
@@ -35,22 +36,16 @@ namespace NationalInstruments.VeriStand.Gateway
             {
                 SystemNode device;
                 Error e = _system.FindNode(device_path, "CustomDevice", out device);
-                if (e.IsError)
-                {
-                    return e;
-                }
-                switch (command)
-                {
-                    case "Echo":
-                        response = data;
-                        return Error.NoError;
-                    case "Reverse":
-                        response = data.Reverse().ToArray();
-                        return Error.NoError;
-                    default:
-                        return GatewaySystem.Fail(GatewayError.NotSupported, device.Name + " does not understand the command " + command);
-                }
+                return e.IsError ? e : Reply(device.Name, command, data, out response);
             }
+        }
+
+        // What the stand-in's devices and tools answer: Echo gives the data back, Reverse gives it backwards.
+        internal static Error Reply<T>(string name, string command, T[] data, out T[] response)
+        {
+            response = command == "Echo" ? data : command == "Reverse" ? data.Reverse().ToArray() : new T[0];
+            return command == "Echo" || command == "Reverse" ? Error.NoError :
+                GatewaySystem.Fail(GatewayError.NotSupported, name + " does not understand the command " + command);
         }
     }
 }

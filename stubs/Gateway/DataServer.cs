@@ -17,10 +17,12 @@ namespace NationalInstruments.VeriStand.Gateway
         private readonly Dictionary<long, string[]> _udpStreams = new Dictionary<long, string[]>();
         private readonly Dictionary<string, WorkspaceLog> _logs = new Dictionary<string, WorkspaceLog>();
         private long _lastStreamId;
+        private readonly StimulusRunner _stimulus;
 
         public DataServer(GatewaySystem system)
             : base(system)
         {
+            _stimulus = new StimulusRunner(system);
         }
 
         private void NotifyStates(bool connected)
@@ -352,11 +354,6 @@ namespace NationalInstruments.VeriStand.Gateway
             return new NodeInfoType { Name = node.Name, Path = node.Path, Type = node.Type };
         }
 
-        private static Error NotSupported()
-        {
-            return GatewaySystem.Fail(GatewayError.NotSupported, "The stand-in gateway does not serve this call yet.");
-        }
-
         // A UDP packet carries a header and, for each channel, its id and value; it fits one Ethernet frame.
         private const int UdpPayloadSize = 1472;
         private const int UdpHeaderSize = 16;
@@ -510,37 +507,22 @@ namespace NationalInstruments.VeriStand.Gateway
             }
         }
 
-        public Error ReserveStimulusProfileManager(out uint taskID)
-        {
-            taskID = 0;
-            return NotSupported();
-        }
+        public Error ReserveStimulusProfileManager(out uint taskID) => _stimulus.Reserve(out taskID);
 
-        public Error UnreserveStimulusProfileManager(uint taskID) => NotSupported();
+        public Error UnreserveStimulusProfileManager(uint taskID) => _stimulus.Unreserve(taskID);
 
-        public Error GetStimulusProfileManagerState(out byte state)
-        {
-            state = 0;
-            return NotSupported();
-        }
+        public Error GetStimulusProfileManagerState(out byte state) => _stimulus.GetState(out state);
 
-        public Error RunStimulusProfile(uint taskID, string file_path, string base_log_path, uint timeout, bool auto_start, bool stop_on_disconnect) => NotSupported();
+        public Error RunStimulusProfile(uint taskID, string file_path, string base_log_path, uint timeout, bool auto_start, bool stop_on_disconnect) =>
+            _stimulus.Run(taskID, file_path, base_log_path, stop_on_disconnect, null);
 
-        public Error RunStimulusProfile(uint taskID, string file_path, string base_log_path, uint timeout, bool auto_start, bool stop_on_disconnect, string[] parameter_files) => NotSupported();
+        public Error RunStimulusProfile(uint taskID, string file_path, string base_log_path, uint timeout, bool auto_start, bool stop_on_disconnect, string[] parameter_files) =>
+            _stimulus.Run(taskID, file_path, base_log_path, stop_on_disconnect, parameter_files);
 
-        public Error StopStimulusProfile(uint taskID) => NotSupported();
+        public Error StopStimulusProfile(uint taskID) => _stimulus.Stop(taskID);
 
-        public Error GetStimulusProfileFile(out string file_path)
-        {
-            file_path = string.Empty;
-            return NotSupported();
-        }
+        public Error GetStimulusProfileFile(out string file_path) => _stimulus.GetFile(out file_path);
 
-        public Error GetStimulusProfileResult(out byte result, out string result_file)
-        {
-            result = 0;
-            result_file = string.Empty;
-            return NotSupported();
-        }
+        public Error GetStimulusProfileResult(out byte result, out string result_file) => _stimulus.GetResult(out result, out result_file);
     }
 }

@@ -30,7 +30,9 @@ namespace NationalInstruments.VeriStand.Gateway
             _address = address;
             _configuration.ReadConfiguration();
             var system = new GatewaySystem(address) { LegacyCalibration = legacyCalibration };
-            Host<IDataServices2>(new DataServer(system), "DataServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
+            var data = new DataServer(system);
+            Host<IDataServices2>(data, "DataServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
+            Host<IProjectServices>(new ProjectServer(system, data), "ProjectServer", _configuration.ProjectURIBase, _configuration.ProjectPortNumber);
             Host<IChannelServices>(new ChannelServer(system), "ChannelServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<IFaultServices>(new FaultServer(system), "FaultServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<ICalibrationServices2>(new CalibrationServer2(system), "CalibrationServer2", _configuration.ServerURIBase, _configuration.ServerPortNumber);

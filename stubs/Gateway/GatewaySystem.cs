@@ -20,6 +20,7 @@ namespace NationalInstruments.VeriStand.Gateway
         NotSupported = -307704,
         InvalidLogging = -307705,
         InvalidErrorProvider = -307706,
+        Reserved = -307707,
     }
 
     /// <summary>
