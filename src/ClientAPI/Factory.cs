@@ -47,6 +47,16 @@ namespace NationalInstruments.VeriStand.ClientAPI
             return new ProjectImpl(project_path, username, password, address);
         }
 
+        public IMacroRecorder GetIMacroRecorder()
+        {
+            return new MacroRecorderImpl();
+        }
+
+        public IMacroPlayer GetIMacroPlayer(string address)
+        {
+            return new MacroPlayerImpl(address);
+        }
+
         public IAlarm GetIAlarm(string target, string alarmName, string address)
         {
             return new AlarmImpl(target, alarmName, address);

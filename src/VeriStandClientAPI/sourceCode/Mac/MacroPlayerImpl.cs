@@ -118,7 +118,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
             {
                 string reason;
                 string modCmdSchema = DirectoryUtilities.CommonApplicationData;
-                modCmdSchema += "\\Workspace Macro\\Workspace Macro.xsd";
+                modCmdSchema = System.IO.Path.Combine(modCmdSchema, "Workspace Macro", "Workspace Macro.xsd");
                 if (Macro.DeserializeFrom(filePath, modCmdSchema, out _macro, out reason))
                     err = Error.NoError;
                 else
