@@ -7,7 +7,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
     /// </summary>
     public class NodeInfo
     {
-        internal NodeInfo(NodeInfoType node)
+        public NodeInfo(NodeInfoType node)
         {
             Name = node.Name;
             Path = node.Path;

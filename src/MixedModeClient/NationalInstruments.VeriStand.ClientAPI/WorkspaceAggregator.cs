@@ -15,6 +15,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
         {
             if(DataEngineExtensions.IsDataEngineAddress(ref address))
             {
+                CompositionManager.InitializeAndIgnoreAwait();
                 return new WorkspaceAggregator(address, new PefWorkspace(address));
             }
 
@@ -24,7 +25,10 @@ namespace NationalInstruments.VeriStand.ClientAPI
         public static IChannelMonitor GetChannelMonitor(string address)
         {
             if (DataEngineExtensions.IsDataEngineAddress(ref address))
+            {
+                CompositionManager.InitializeAndIgnoreAwait();
                 return CompositionManager.TagService;
+            }
 
             return new ChannelMonitorImpl(address);
         }
