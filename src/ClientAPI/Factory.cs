@@ -42,6 +42,16 @@ namespace NationalInstruments.VeriStand.ClientAPI
             return new StimulusImpl(address);
         }
 
+        public IStimulusProfileSession GetIStimulusProfileSession(string name, SequenceCallInfo[] sequences, string description, string address)
+        {
+            return new StimulusProfileSessionImpl(name, sequences, description, address);
+        }
+
+        public IStimulusProfileSession GetIStimulusProfileSession(string session_id, string address)
+        {
+            return new StimulusProfileSessionImpl(session_id, address);
+        }
+
         public IProject GetIProject(string project_path, string username, string password, string address)
         {
             return new ProjectImpl(project_path, username, password, address);

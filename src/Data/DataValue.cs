@@ -6,7 +6,16 @@ namespace NationalInstruments.VeriStand.Data
     /// A value a sequence returns.
     /// </summary>
     [DataContract]
+    [KnownType(typeof(VoidValue))]
     public abstract class DataValue
+    {
+    }
+
+    /// <summary>
+    /// What a sequence without a return value returns.
+    /// </summary>
+    [DataContract]
+    public class VoidValue : DataValue
     {
     }
 }

@@ -19,7 +19,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
         /// </summary>
         public void InitializeServer(string address)
         {
-            InitializeChannel("IFileTransferServer", address);
+            InitializeChannel("IFileTransferServer", address, ServerServiceLocation.VeriStandServer);
         }
 
         #region Client to server functions

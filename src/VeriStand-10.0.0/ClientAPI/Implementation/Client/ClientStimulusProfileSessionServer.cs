@@ -1,7 +1,6 @@
 using NationalInstruments.VeriStand;
 using NationalInstruments.VeriStand.Contracts;
 using NationalInstruments.VeriStand.Data;
-using NationalInstruments.VeriStand.SystemStorage;
 using System.Collections.Generic;
 using System.ServiceModel;
 
