@@ -7,6 +7,7 @@ namespace NationalInstruments.VeriStand.Data
     /// </summary>
     [DataContract]
     [KnownType(typeof(VoidValue))]
+    [KnownType(typeof(DoubleValue))]
     public abstract class DataValue
     {
     }
@@ -17,5 +18,15 @@ namespace NationalInstruments.VeriStand.Data
     [DataContract]
     public class VoidValue : DataValue
     {
+    }
+
+    /// <summary>
+    /// A number a sequence returns.
+    /// </summary>
+    [DataContract]
+    public class DoubleValue : DataValue
+    {
+        [DataMember]
+        public double Value { get; set; }
     }
 }

@@ -37,20 +37,22 @@ namespace NationalInstruments.VeriStand.Gateway
             Host<IFaultServices>(new FaultServer(system), "FaultServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<ICalibrationServices2>(new CalibrationServer2(system), "CalibrationServer2", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<ICalibrationServices>(new CalibrationServer(system), "CalibrationServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
+            Host<IStimulusProfileSessionServices>(new StimulusProfileSessionServer(system), "StimulusProfileSessionServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
+            Host<IFileTransferServices>(new FileTransferServer(), "IFileTransferServer", _configuration.ServerURIBase, _configuration.ServerStreamingPortNumber, _configuration.TcpStreaming);
             Host<IModelServices2>(new ModelServer(system), "ModelServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<IAlarmServices2>(new AlarmServer(system), "AlarmServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<IErrorProvidingServices>(new ErrorProvidingServer(system), "ErrorProvidingServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<ICustomDeviceServices>(new CustomDeviceServer(system), "CustomDeviceServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
         }
 
-        private void Host<TContract>(object service, string serviceName, string uriBase, int locationPort)
+        private void Host<TContract>(object service, string serviceName, string uriBase, int locationPort, ChannelBindingSettings settings = null)
         {
+            settings = settings ?? _configuration.TcpBinding;
             int port = locationPort;
             while (_ports.ContainsValue(port))
             {
                 port++;
             }
-            ChannelBindingSettings settings = _configuration.TcpBinding;
             var binding = new NetTcpBinding(SecurityMode.None)
             {
                 TransferMode = settings.TransferMode,
