@@ -67,6 +67,11 @@ namespace NationalInstruments.VeriStand.ClientAPI
             return new MacroPlayerImpl(address);
         }
 
+        public Logging.IDataLogging GetIDataLogging(string address)
+        {
+            return new Logging.DataLoggingImpl(address);
+        }
+
         public IAlarm GetIAlarm(string target, string alarmName, string address)
         {
             return new AlarmImpl(target, alarmName, address);

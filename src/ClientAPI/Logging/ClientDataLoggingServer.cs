@@ -6,7 +6,7 @@ using System.ServiceModel;
 namespace NationalInstruments.VeriStand.ClientAPI.Logging
 {
     [CallbackBehavior(UseSynchronizationContext = false)]
-    internal class ClientDataLoggingServer : ServiceClient<IDataLoggingServices>, IDataLoggingServices, IDataLoggingServiceStatusCallback
+    internal class ClientDataLoggingServer : ServiceClient<IDataLoggingServices>, IDataLoggingServices, IDataLoggingServiceStatusCallback, IClientServer
     {
         internal event EventHandler<LogFileClosedEventArgs> LogFileClosed;
 
@@ -27,7 +27,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.Logging
         /// <remarks>This method initializes the channel to call Gateway methods.</remarks>
         public void InitializeServer(string address)
         {
-            this.InitializeChannel("DataLoggingServer", address, ServerServiceLocation.Gateway);
+            this.InitializeChannel("DataLoggingServer", address, ServerServiceLocation.VeriStandServer);
         }
 
               public Error StartDataLoggingSession(string sessionName, byte[] dataLoggingSpecification)

@@ -23,12 +23,6 @@ namespace NationalInstruments.VeriStand.ClientAPI.Logging
 	OverwriteExisting = 2,
   }
 
-  public enum Slope
-  {
-	Rising = 0,
-	Falling = 1,
-  }
-
   public enum TdmsPropertyDataType
   {
 	None = 0,

@@ -17,6 +17,28 @@ namespace NationalInstruments.VeriStand.ClientAPI.Properties
 
         internal static string ParameterValueChangeUnregistrationFromEmptyDelegate => "No handler is registered for changes of parameter {0} on target {1}.";
 
+        internal static string ChannelNameNullOrEmpty => "The channel name is null or empty.";
+
+        internal static string ChannelPathEmptyOrNull => "The channel path is null or empty.";
+
+        internal static string FilePathNullOrEmpty => "The file path is null or empty.";
+
+        internal static string InvalidLogBufferSize => "The log buffer size must be above 0.";
+
+        internal static string InvalidLoggingRate => "The logging rate must be above 0.";
+
+        internal static string NegativeLogTimeLimit => "The log time limit cannot be negative.";
+
+        internal static string TdmsChannelGroupNameNullOrEmpty => "The TDMS channel group name is null or empty.";
+
+        internal static string TdmsDataTypeMismatch => "The value does not have the property's data type.";
+
+        internal static string TdmsDuplicateChannel => "The group already has a channel with this name.";
+
+        internal static string TdmsPropertyNameNullOrEmpty => "The TDMS property name is null or empty.";
+
+        internal static string VariableNameEmptyOrNull => "The variable name is null or empty.";
+
         internal static string CoefficientsOutOfRange => "A calibration has at most 10 coefficients.";
     }
 }
