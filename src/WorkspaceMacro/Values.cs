@@ -4,17 +4,11 @@ using NationalInstruments.VeriStand.ClientAPI;
 namespace NationalInstruments.VeriStand.WorkspaceMacro
 {
     /// <summary>
-    /// A row or column of nElems values.
+    /// The values of a Vector or Matrix, row by row.
     /// </summary>
-    public class Vector
+    public abstract class ArrayValue
     {
         private double[] _data = new double[0];
-
-        [XmlAttribute]
-        public bool isRowVector { get; set; }
-
-        [XmlAttribute]
-        public uint nElems { get; set; }
 
         [XmlAttribute]
         public double[] Data
@@ -31,30 +25,27 @@ namespace NationalInstruments.VeriStand.WorkspaceMacro
     }
 
     /// <summary>
+    /// A row or column of nElems values.
+    /// </summary>
+    public class Vector : ArrayValue
+    {
+        [XmlAttribute]
+        public bool isRowVector { get; set; }
+
+        [XmlAttribute]
+        public uint nElems { get; set; }
+    }
+
+    /// <summary>
     /// nRows by nCols values, row by row.
     /// </summary>
-    public class Matrix
+    public class Matrix : ArrayValue
     {
-        private double[] _data = new double[0];
-
         [XmlAttribute]
         public uint nRows { get; set; }
 
         [XmlAttribute]
         public uint nCols { get; set; }
-
-        [XmlAttribute]
-        public double[] Data
-        {
-            get { return _data; }
-            set { _data = value ?? new double[0]; }
-        }
-
-        // XmlSerializer cannot read an empty list attribute back, so an empty Data is left out.
-        public bool ShouldSerializeData()
-        {
-            return Data.Length > 0;
-        }
     }
 
     internal static class MacroValues
