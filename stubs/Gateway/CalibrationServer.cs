@@ -1,6 +1,7 @@
 // Part of the stand-in for the VeriStand Gateway: its calibration servers. "CalibrationServer2" keeps a polynomial per
 // channel, which the channel's reading goes through; the legacy "CalibrationServer" keeps each channel's settings.
 using System.Collections.Generic;
+using System.Linq;
 using System.ServiceModel;
 using NationalInstruments.VeriStand.ClientAPI;
 using NationalInstruments.VeriStand.Contracts;
@@ -78,19 +79,10 @@ namespace NationalInstruments.VeriStand.Gateway
         {
             lock (system.Lock)
             {
-                values = new double[channelNames.Length];
-                for (int i = 0; i < channelNames.Length; i++)
-                {
-                    string path;
-                    Error e = system.FindChannel(channelNames[i], out path);
-                    if (e.IsError)
-                    {
-                        values = new double[0];
-                        return e;
-                    }
-                    values[i] = system.Values[path].Value[0];
-                }
-                return Error.NoError;
+                string[] paths;
+                Error e = system.FindChannels(channelNames, out paths);
+                values = e.IsError ? new double[0] : paths.Select(p => system.Values[p].Value[0]).ToArray();
+                return e;
             }
         }
 

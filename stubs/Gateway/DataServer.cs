@@ -197,19 +197,10 @@ namespace NationalInstruments.VeriStand.Gateway
         {
             lock (_system.Lock)
             {
-                values = new DataArray[names.Length];
-                for (int i = 0; i < names.Length; i++)
-                {
-                    string path;
-                    Error e = _system.FindChannel(names[i], out path);
-                    if (e.IsError)
-                    {
-                        values = new DataArray[0];
-                        return e;
-                    }
-                    values[i] = _system.Read(path);
-                }
-                return Error.NoError;
+                string[] paths;
+                Error e = _system.FindChannels(names, out paths);
+                values = e.IsError ? new DataArray[0] : paths.Select(_system.Read).ToArray();
+                return e;
             }
         }
 
@@ -239,14 +230,14 @@ namespace NationalInstruments.VeriStand.Gateway
                 {
                     return GatewaySystem.Fail(GatewayError.SizeMismatch, "There must be one value for each channel.");
                 }
-                var paths = new string[parameters.Length];
+                string[] paths;
+                Error e = _system.FindChannels(parameters, out paths);
+                if (e.IsError)
+                {
+                    return e;
+                }
                 for (int i = 0; i < parameters.Length; i++)
                 {
-                    Error e = _system.FindChannel(parameters[i], out paths[i]);
-                    if (e.IsError)
-                    {
-                        return e;
-                    }
                     if (values[i].Value.Length != _system.Values[paths[i]].Value.Length)
                     {
                         return GatewaySystem.Fail(GatewayError.SizeMismatch, "The value of " + parameters[i] + " has the wrong number of elements.");
@@ -269,19 +260,10 @@ namespace NationalInstruments.VeriStand.Gateway
             }
             lock (_system.Lock)
             {
-                var arrays = new DataArray[name.Length];
-                for (int i = 0; i < name.Length; i++)
-                {
-                    string path;
-                    Error e = _system.FindChannel(name[i], out path);
-                    if (e.IsError)
-                    {
-                        return e;
-                    }
-                    arrays[i] = new DataArray(_system.Values[path]);
-                    arrays[i].Value = Enumerable.Repeat(newVal[i], arrays[i].Value.Length).ToArray();
-                }
-                return SetChannelValues(name, arrays);
+                string[] paths;
+                Error e = _system.FindChannels(name, out paths);
+                return e.IsError ? e : SetChannelValues(name, paths.Select((path, i) =>
+                    new DataArray { Value = Enumerable.Repeat(newVal[i], _system.Values[path].Value.Length).ToArray() }).ToArray());
             }
         }
 
@@ -370,14 +352,11 @@ namespace NationalInstruments.VeriStand.Gateway
             streamIds = new long[0];
             lock (_system.Lock)
             {
-                var paths = new string[channels.Length];
-                for (int i = 0; i < channels.Length; i++)
+                string[] paths;
+                Error e = _system.FindChannels(channels, out paths);
+                if (e.IsError)
                 {
-                    Error e = _system.FindChannel(channels[i], out paths[i]);
-                    if (e.IsError)
-                    {
-                        return e;
-                    }
+                    return e;
                 }
                 List<string> all = _system.Definition.OfType("Channel").Select(n => n.Path).ToList();
                 int perPacket = (UdpPayloadSize - UdpHeaderSize) / UdpChannelSize;
@@ -422,14 +401,11 @@ namespace NationalInstruments.VeriStand.Gateway
             lock (_system.Lock)
             {
                 string[] names = logging_configuration.Channels ?? new string[0];
-                var paths = new string[names.Length];
-                for (int i = 0; i < names.Length; i++)
+                string[] paths;
+                Error e = _system.FindChannels(names, out paths);
+                if (e.IsError)
                 {
-                    Error e = _system.FindChannel(names[i], out paths[i]);
-                    if (e.IsError)
-                    {
-                        return e;
-                    }
+                    return e;
                 }
                 if (_logs.ContainsKey(configuration_name) || names.Length == 0 || !(logging_configuration.Rate > 0))
                 {

@@ -74,14 +74,11 @@ namespace NationalInstruments.VeriStand.Gateway
         {
             lock (_system.Lock)
             {
-                var paths = new string[channelNames.Length];
-                for (int i = 0; i < channelNames.Length; i++)
+                string[] paths;
+                Error e = _system.FindChannels(channelNames, out paths);
+                if (e.IsError)
                 {
-                    Error e = _system.FindChannel(channelNames[i], out paths[i]);
-                    if (e.IsError)
-                    {
-                        return e;
-                    }
+                    return e;
                 }
                 for (int i = 0; i < paths.Length; i++)
                 {

@@ -167,6 +167,23 @@ namespace NationalInstruments.VeriStand.Gateway
         }
 
         /// <summary>
+        /// Finds every channel of a list; the first one unknown gives the error.
+        /// </summary>
+        public Error FindChannels(string[] names, out string[] channelPaths)
+        {
+            channelPaths = new string[names.Length];
+            for (int i = 0; i < names.Length; i++)
+            {
+                Error e = FindChannel(names[i], out channelPaths[i]);
+                if (e.IsError)
+                {
+                    return e;
+                }
+            }
+            return Error.NoError;
+        }
+
+        /// <summary>
         /// Finds a channel by its path or its alias; a null channel comes with the error.
         /// </summary>
         public Error FindChannel(string name, out string channelPath)
