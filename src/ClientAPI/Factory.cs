@@ -72,6 +72,11 @@ namespace NationalInstruments.VeriStand.ClientAPI
             return new Logging.DataLoggingImpl(address);
         }
 
+        public WaveformStreaming.IWaveformStreaming GetIWaveformStreaming(string address)
+        {
+            return new WaveformStreaming.WaveformStreamingImpl(address);
+        }
+
         public IAlarm GetIAlarm(string target, string alarmName, string address)
         {
             return new AlarmImpl(target, alarmName, address);

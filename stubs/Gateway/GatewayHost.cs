@@ -43,6 +43,7 @@ namespace NationalInstruments.VeriStand.Gateway
             Host<IAlarmServices2>(new AlarmServer(system), "AlarmServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<IErrorProvidingServices>(new ErrorProvidingServer(system), "ErrorProvidingServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<ICustomDeviceServices>(new CustomDeviceServer(system), "CustomDeviceServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
+            Host<Contracts.WaveformStreaming.IWaveformStreamingServices>(new WaveformStreamingServer(system), "WaveformStreamingServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
             Host<Contracts.Logging.IDataLoggingServices>(new DataLoggingServer(system), "DataLoggingServer", _configuration.ServerURIBase, _configuration.ServerPortNumber);
         }
 

@@ -81,14 +81,14 @@ namespace NationalInstruments.VeriStand.Gateway
                             break;
                         case "waveform":
                             node.Type = "Waveform";
+                            node.Settings = ParseSettings(value);
                             break;
                         case "device":
                             node.Type = "CustomDevice";
                             break;
                         case "alarm":
                             node.Type = "Alarm";
-                            node.Settings = value.Split(';').Select(s => s.Split(new[] { '=' }, 2))
-                                .ToDictionary(kv => kv[0].Trim(), kv => kv[1].Trim());
+                            node.Settings = ParseSettings(value);
                             break;
                         case "alias":
                             node.Type = "Alias";
@@ -139,6 +139,11 @@ namespace NationalInstruments.VeriStand.Gateway
         private static double ParseNumber(string text)
         {
             return double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
+        }
+
+        private static Dictionary<string, string> ParseSettings(string text)
+        {
+            return text.Split(';').Select(s => s.Split(new[] { '=' }, 2)).ToDictionary(kv => kv[0].Trim(), kv => kv[1].Trim());
         }
 
         private static DataArray ParseVector(string text)

@@ -35,7 +35,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             Assert.False(_workspace.GetSystemNodeChannelList("Targets/Controller", out nodes).IsError);
             Assert.Equal(new[] { "Engine Speed", "Throttle", "Coolant Temperature", "Gain Table" }, nodes.Select(n => n.Name));
             Assert.False(_workspace.GetSystemNodeWaveformList("Targets", out nodes).IsError);
-            Assert.Equal(new[] { "Targets/Controller/Waveforms/Crank Angle" }, nodes.Select(n => n.Path));
+            Assert.Equal(new[] { "Targets/Controller/Waveforms/Crank Angle", "Targets/Controller/Waveforms/Vibration" }, nodes.Select(n => n.Path));
 
             string[] aliases, channels;
             Assert.False(_workspace.GetAliasList(out aliases, out channels).IsError);

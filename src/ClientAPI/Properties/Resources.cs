@@ -40,5 +40,21 @@ namespace NationalInstruments.VeriStand.ClientAPI.Properties
         internal static string VariableNameEmptyOrNull => "The variable name is null or empty.";
 
         internal static string CoefficientsOutOfRange => "A calibration has at most 10 coefficients.";
+
+        internal static string WaveformDataInvalidUnregistration => "The handler is not registered for waveform stream specification {0}.";
+
+        internal static string WaveformDataUnregistrationFromEmptyDelegate => "No handler is registered for waveform stream specification {0}.";
+
+        internal static string StreamDurationEqualNaN => "The stream duration is not a number.";
+
+        internal static string StreamDurationEqualOrLessZero => "The stream duration must be above 0.";
+
+        internal static string HighLimitLessThanLowLimit => "The high limit is less than the low limit.";
+
+        internal static string LowLimitGreaterThanHighLimit => "The low limit is greater than the high limit.";
+
+        internal static string WaveformPathEmptyOrNull => "The waveform path is null or empty.";
+
+        internal static string InvalidStreamingRate => "The streaming rate must be above 0.";
     }
 }

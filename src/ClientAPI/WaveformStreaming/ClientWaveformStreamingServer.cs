@@ -277,7 +277,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.WaveformStreaming
         /// <param name="address">Gateway port address</param>
         public void InitializeServer(String address)
         {
-            InitializeChannel("WaveformStreamingServer", address, Contracts.ServerServiceLocation.Gateway);
+            InitializeChannel("WaveformStreamingServer", address, Contracts.ServerServiceLocation.VeriStandServer);
         }
 
         /// <summary>
