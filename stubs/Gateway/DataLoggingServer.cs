@@ -351,8 +351,8 @@ namespace NationalInstruments.VeriStand.Gateway
                 try
                 {
                     string path = FilePath();
-                    bool append = File.Exists(path) && new FileInfo(path).Length > 0;
-                    Writer = new StreamWriter(path, _specification.LogFile.FileConflictOperation == FileConflictOperation.AppendToExisting);
+                    bool append = _specification.LogFile.FileConflictOperation == FileConflictOperation.AppendToExisting && File.Exists(path) && new FileInfo(path).Length > 0;
+                    Writer = new StreamWriter(path, append);
                     Files.Add(path);
                     FileStart = DateTime.Now;
                     var text = _specification.LogFile as TextLogFile;
