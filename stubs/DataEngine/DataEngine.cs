@@ -87,28 +87,37 @@ namespace NationalInstruments.VeriStand.DataEngine
             EventHandler<ChannelValueChangeEventArgs> handlers;
             lock (_monitors)
             {
-                _monitors.TryGetValue(name, out handlers);
+                _monitors.TryGetValue(Deployed().Channel(name), out handlers);
             }
             handlers?.Invoke(this, new ChannelValueChangeEventArgs(array));
         }
 
         public Error RegisterChannelValueMontior(string channelName, EventHandler<ChannelValueChangeEventArgs> callback)
         {
-            Deployed().Channel(channelName);
-            lock (_monitors)
-            {
-                _monitors.TryGetValue(channelName, out EventHandler<ChannelValueChangeEventArgs> handlers);
-                _monitors[channelName] = handlers + callback;
-            }
-            return Error.NoError;
+            return Monitor(channelName, handlers => handlers + callback);
         }
 
         public Error UnregisterChannelValueMontior(string channelName, EventHandler<ChannelValueChangeEventArgs> callback)
         {
+            return Monitor(channelName, handlers => handlers - callback);
+        }
+
+        // Changes the handlers of a channel, named by its path or alias, under its path; an unknown channel is an error.
+        private Error Monitor(string channelName, Func<EventHandler<ChannelValueChangeEventArgs>, EventHandler<ChannelValueChangeEventArgs>> change)
+        {
+            string path;
+            try
+            {
+                path = Deployed().Channel(channelName);
+            }
+            catch (Exception ex) when (ex is ArgumentException || ex is VeriStandException)
+            {
+                return new Error(ex);
+            }
             lock (_monitors)
             {
-                _monitors.TryGetValue(channelName, out EventHandler<ChannelValueChangeEventArgs> handlers);
-                _monitors[channelName] = handlers - callback;
+                _monitors.TryGetValue(path, out EventHandler<ChannelValueChangeEventArgs> handlers);
+                _monitors[path] = change(handlers);
             }
             return Error.NoError;
         }

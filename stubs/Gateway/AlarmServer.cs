@@ -224,21 +224,13 @@ namespace NationalInstruments.VeriStand.Gateway
 
         public Error SetAlarmData(string target, string alarmName, AlarmInfoType alarmInfoType)
         {
+            // Only the enabled state, the limits and the deadband change, as IAlarm.SetAlarmData documents.
             return Change(target, alarmName, a =>
             {
-                a.WatchChannel = alarmInfoType.WatchChannel;
                 a.HighLimit = alarmInfoType.HighLimit;
-                a.HighLimitIsConstant = alarmInfoType.HighLimitIsConstant;
-                a.HighLimitChannelName = alarmInfoType.HighLimitChannelName;
                 a.LowLimit = alarmInfoType.LowLimit;
-                a.LowLimitIsConstant = alarmInfoType.LowLimitIsConstant;
-                a.LowLimitChannelName = alarmInfoType.LowLimitChannelName;
-                a.DelayDuration = alarmInfoType.DelayDuration;
                 a.Deadband = alarmInfoType.Deadband;
-                a.ProcedureName = alarmInfoType.ProcedureName;
-                a.Priority = alarmInfoType.Priority;
-                a.Mode = alarmInfoType.Mode;
-                a.State = alarmInfoType.State;
+                a.State = Enable(a, alarmInfoType.State != (byte)AlarmState.Disabled);
             });
         }
 
@@ -249,7 +241,12 @@ namespace NationalInstruments.VeriStand.Gateway
 
         public Error SetEnabledState(string target, string alarmName, bool enabled)
         {
-            return Change(target, alarmName, a => a.State = (byte)(enabled ? (a.State == (byte)AlarmState.Disabled ? AlarmState.Enabled : (AlarmState)a.State) : AlarmState.Disabled));
+            return Change(target, alarmName, a => a.State = Enable(a, enabled));
+        }
+
+        private static byte Enable(AlarmInfoType a, bool enabled)
+        {
+            return (byte)(enabled ? (a.State == (byte)AlarmState.Disabled ? AlarmState.Enabled : (AlarmState)a.State) : AlarmState.Disabled);
         }
 
         public Error SetAlarmMode(string alarmName, byte mode)

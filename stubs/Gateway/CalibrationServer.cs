@@ -1,5 +1,6 @@
 // Part of the stand-in for the VeriStand Gateway: its calibration servers. "CalibrationServer2" keeps a polynomial per
-// channel, which the channel's reading goes through; the legacy "CalibrationServer" keeps each channel's settings.
+// channel, which the channel's reading goes through; the legacy "CalibrationServer" keeps each channel's settings, and
+// its polynomials scale the reading too.
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
@@ -128,6 +129,16 @@ namespace NationalInstruments.VeriStand.Gateway
                 else if (!e.IsError)
                 {
                     _settings[path] = new object[] { scaleType, coefficients ?? new double[0], thermocoupleType, units, cjcType, cjcChannelName ?? string.Empty, offset, scale };
+                }
+                if (!e.IsError)
+                {
+                    // A polynomial (scale type 1) scales the channel's reading, as CalibrationServer2's does.
+                    _system.Calibrations.Remove(path);
+                    if (scaleType == 1)
+                    {
+                        _system.Calibrations[path] = coefficients ?? new double[0];
+                    }
+                    _system.RaiseChannelsChanged(new[] { path });
                 }
                 return e;
             }

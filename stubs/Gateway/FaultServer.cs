@@ -33,6 +33,7 @@ namespace NationalInstruments.VeriStand.Gateway
                 Error e = _system.FindChannel(channelName, out path);
                 value = 0;
                 faulted = !e.IsError && _system.Faults.TryGetValue(path, out value);
+                value = e.IsError || faulted ? value : _system.Read(path).Value[0];
                 return e;
             }
         }

@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Net;
 using System.ServiceModel;
 using System.ServiceModel.Description;
@@ -108,8 +109,15 @@ namespace NationalInstruments.VeriStand.Gateway
                     _ports.TryGetValue(path, out port) ? string.Format(CultureInfo.InvariantCulture, "{0} {0}", port) : null;
                 context.Response.StatusCode = answer == null ? 404 : 200;
                 byte[] body = Encoding.UTF8.GetBytes(answer ?? "Unknown service");
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
+                try
+                {
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+                catch (Exception ex) when (ex is IOException || ex is HttpListenerException)
+                {
+                    context.Response.Abort(); // the client gave up before the answer; the next query is answered
+                }
             }
         }
 

@@ -149,7 +149,7 @@ namespace NationalInstruments.VeriStand.Gateway
         }
 
         /// <summary>
-        /// Finds a node of the given type by its path; a null node comes with the error.
+        /// Finds a node of the given type by its path or its alias, as a channel is found; a null node comes with the error.
         /// </summary>
         public Error FindNode(string path, string type, out SystemNode node)
         {
@@ -158,7 +158,8 @@ namespace NationalInstruments.VeriStand.Gateway
             {
                 return new Error(ClientErrors.kSystemNotDeployed, "No system is deployed.");
             }
-            if (!Definition.Nodes.TryGetValue(path ?? string.Empty, out node) || node.Type != type)
+            if ((!Definition.Nodes.TryGetValue(path ?? string.Empty, out node) && !Definition.Nodes.TryGetValue("Aliases/" + path, out node))
+                || (node.AliasOf != null && !Definition.Nodes.TryGetValue(node.AliasOf, out node)) || node.Type != type)
             {
                 node = null;
                 return Fail(GatewayError.UnknownNode, "Unknown " + type + ": " + path);
@@ -194,7 +195,7 @@ namespace NationalInstruments.VeriStand.Gateway
                 return new Error(ClientErrors.kSystemNotDeployed, "No system is deployed.");
             }
             SystemNode node;
-            if (!Definition.Nodes.TryGetValue(name, out node) && !Definition.Nodes.TryGetValue("Aliases/" + name, out node))
+            if (!Definition.Nodes.TryGetValue(name ?? string.Empty, out node) && !Definition.Nodes.TryGetValue("Aliases/" + name, out node))
             {
                 return Fail(GatewayError.UnknownNode, "Unknown channel: " + name);
             }

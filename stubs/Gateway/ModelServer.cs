@@ -376,16 +376,17 @@ namespace NationalInstruments.VeriStand.Gateway
             }
         }
 
-        // Tells each client of the parameters that changed, under the target and name it registered them by;
+        // Tells each client once of each parameter that changed, under the target and name it registered it by;
         // a registration for ("", "") hears of every parameter, by its target and its name under the target.
         private void Notify(string[] paths)
         {
             foreach (var registration in _registrations.Values)
             {
-                foreach (string key in registration.Value)
+                foreach (string path in paths)
                 {
-                    string[] parts = key.Split('\n');
-                    foreach (string path in paths.Where(p => parts[1].Length == 0 || Resolve(parts[0], parts[1]) == p))
+                    string[] parts = registration.Value.Select(key => key.Split('\n')).Where(p => p[1].Length == 0 || Resolve(p[0], p[1]) == path)
+                        .OrderBy(p => p[1].Length == 0).FirstOrDefault();
+                    if (parts != null)
                     {
                         string target = parts[1].Length == 0 ? TargetOf(path) : parts[0];
                         string name = parts[1].Length == 0 ? path.Substring(Prefix(target).Length) : parts[1];

@@ -2,7 +2,7 @@
 // its own small format, one step a line: "set <channel> = <value>" or "wait <seconds>". Parameter files hold
 // "<channel> = <value>" lines that are set before the profile runs. A run writes each step and its outcome to
 // <base log path>/<profile name>.results.txt; it passes when every step did, and fails at a step on an unknown channel
-// or when it is stopped.
+// or a line it cannot read, or when it is stopped.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -123,21 +123,23 @@ namespace NationalInstruments.VeriStand.Gateway
             foreach (string step in steps)
             {
                 bool ok;
+                double number = 0;
                 if (step.StartsWith("wait "))
                 {
-                    ok = !_stop.WaitOne(TimeSpan.FromSeconds(double.Parse(step.Substring(5), CultureInfo.InvariantCulture)));
+                    ok = double.TryParse(step.Substring(5), NumberStyles.Float, CultureInfo.InvariantCulture, out number) && number >= 0
+                        && !_stop.WaitOne(TimeSpan.FromSeconds(number));
                 }
                 else
                 {
-                    string[] parts = step.Substring(4).Split('=');
-                    string path;
+                    string[] parts = step.StartsWith("set ") ? step.Substring(4).Split('=') : new string[0];
+                    string path = null;
                     lock (_system.Lock)
                     {
-                        ok = !_system.FindChannel(parts[0].Trim(), out path).IsError && !(stopOnDisconnect && !_system.Connected) && !_stop.WaitOne(0);
+                        ok = parts.Length == 2 && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out number)
+                            && !_system.FindChannel(parts[0].Trim(), out path).IsError && !(stopOnDisconnect && !_system.Connected) && !_stop.WaitOne(0);
                         if (ok)
                         {
-                            double value = double.Parse(parts[1], CultureInfo.InvariantCulture);
-                            _system.Values[path].Value = _system.Values[path].Value.Select(v => value).ToArray();
+                            _system.Values[path].Value = _system.Values[path].Value.Select(v => number).ToArray();
                             _system.RaiseChannelsChanged(new[] { path });
                         }
                     }

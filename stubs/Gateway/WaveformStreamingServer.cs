@@ -38,6 +38,7 @@ namespace NationalInstruments.VeriStand.Gateway
             public string Session;
             public IWaveformStreamingServiceStatusCallback Client;
             public WaveformStreamSpecification Specification;
+            public string WaveformPath;
             public byte[] Bytes;
         }
 
@@ -133,11 +134,12 @@ namespace NationalInstruments.VeriStand.Gateway
             var client = Subscribers<IWaveformStreamingServiceStatusCallback>.Current;
             lock (_lock)
             {
-                foreach (WaveformStreamSpecification specification in e.IsError ? new WaveformStreamSpecification[0] : specifications)
+                for (int i = 0; i < (e.IsError ? 0 : specifications.Length); i++)
                 {
                     var bytes = new MemoryStream();
-                    new BinaryFormatter().Serialize(bytes, specification);
-                    _registrations.Add(new Registration { Session = OperationContext.Current.SessionId, Client = client, Specification = specification, Bytes = bytes.ToArray() });
+                    new BinaryFormatter().Serialize(bytes, specifications[i]);
+                    _registrations.Add(new Registration { Session = OperationContext.Current.SessionId, Client = client, Specification = specifications[i],
+                        WaveformPath = waveforms[i].Path, Bytes = bytes.ToArray() });
                 }
             }
             Acquire(e.IsError ? new SystemNode[0] : waveforms);
@@ -187,7 +189,7 @@ namespace NationalInstruments.VeriStand.Gateway
                 foreach (Stream stream in _streams.Values)
                 {
                     long acquired = (long)((DateTime.UtcNow - stream.Start).TotalSeconds / stream.Dt);
-                    foreach (Registration registration in _registrations.Where(r => r.Specification.WaveformPath == stream.Waveform.Path).ToArray())
+                    foreach (Registration registration in _registrations.Where(r => r.WaveformPath == stream.Waveform.Path).ToArray())
                     {
                         try
                         {

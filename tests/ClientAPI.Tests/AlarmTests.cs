@@ -46,6 +46,11 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             Assert.Equal(AlarmMode.IndicateOnly, info.Mode);
             Assert.True(info.AcknowledgeFlag.Value);
             Assert.Equal(AlarmState.Disabled, info.State);
+
+            Assert.False(alarm.SetAlarmData(new AlarmInfo { HighLimit = 120, LowLimit = -40, Deadband = 2, State = AlarmState.Enabled }).IsError);
+            Assert.False(alarm.GetAlarmData(out info, 1000).IsError);
+            Assert.Equal(new object[] { "Targets/Controller/User Channels/Coolant Temperature", AlarmMode.IndicateOnly, 120.0, 2.0, AlarmState.Enabled },
+                new object[] { info.WatchChannel, info.Mode, info.HighLimit, info.Deadband, info.State });
         }
 
         [Fact]

@@ -78,8 +78,10 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             Assert.False(calibration.GetCalibration(Temperature, out scaleType, out coefficients, out type, out units, out cjc, out cjcChannel, out offset, out scale).IsError);
             Assert.Equal(ScaleType.POLY, scaleType);
             Assert.Equal(new[] { 1.0, 2.0 }, coefficients);
+            Assert.Equal(181, Read());
 
             Assert.False(calibration.RemoveCalibration(Temperature).IsError);
+            Assert.Equal(90, Read());
             Assert.False(calibration.GetCalibration(Temperature, out scaleType, out coefficients, out type, out units, out cjc, out cjcChannel, out offset, out scale).IsError);
             Assert.Equal(ScaleType.NONE, scaleType);
             double raw;

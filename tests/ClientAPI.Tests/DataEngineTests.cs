@@ -37,7 +37,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             Assert.Equal(32, md5.Length);
             string[] aliases, channels;
             Assert.False(workspace.GetAliasList(out aliases, out channels).IsError);
-            Assert.Equal(new[] { "Speed", "Throttle" }, aliases);
+            Assert.Equal(new[] { "Speed", "Throttle", "Crank" }, aliases);
             NodeInfo[] nodes;
             Assert.False(workspace.GetMultipleSystemNodesData(new[] { Speed }, out nodes).IsError);
             Assert.Equal("Channel", nodes[0].Type);
@@ -64,7 +64,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             IChannelMonitor monitor = new Factory().GetIChannelMonitor(Address);
             var changes = new BlockingCollection<double>();
             EventHandler<ChannelValueChangeEventArgs> handler = (sender, e) => changes.Add(e.NewValue.Value[0]);
-            Assert.False(monitor.RegisterChannelValueMontior(Speed, handler).IsError);
+            Assert.False(monitor.RegisterChannelValueMontior("Speed", handler).IsError);
             var engine = Container.GetExportedValue<IVeriStandPefEngine>() as DataEngine.DataEngine;
             engine.SetChannelValue(Speed, 4321);
             double value;
@@ -73,6 +73,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             Assert.False(monitor.UnregisterChannelValueMontior(Speed, handler).IsError);
             engine.SetChannelValue(Speed, 1);
             Assert.Empty(changes);
+            Assert.True(monitor.RegisterChannelValueMontior("Nothing", handler).IsError);
         }
     }
 }

@@ -58,6 +58,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             Assert.Equal(0.25, Read(Throttle));
             Assert.False(_faults.GetFaultValue(Throttle, out faulted, out value).IsError);
             Assert.False(faulted);
+            Assert.Equal(0.25, value);
             Assert.False(_faults.ClearAllFaults().IsError);
             Assert.False(_faults.GetFaultList(out channels, out values).IsError);
             Assert.Empty(channels);

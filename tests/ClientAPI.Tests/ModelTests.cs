@@ -87,6 +87,11 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             string line;
             Assert.True(all.TryTake(out line, Wait));
             Assert.Contains("Engine/Gain 9", line);
+            Assert.False(_models.SetSingleParameterValue("Controller", "Engine/Gain", 10).IsError);
+            Assert.True(gain.TryTake(out value, Wait));
+            Assert.Equal(10, value);
+            Assert.Empty(gain);
+            Assert.Equal(new[] { "Controller Engine/Gain 10" }, all);
 
             _models.ParameterValueChanged -= onAll;
             Assert.False(_models.UnregisterForParameterValueChange("Controller", "Engine/Gain", onGain).IsError);

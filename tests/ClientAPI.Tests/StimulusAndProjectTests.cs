@@ -58,6 +58,17 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             Assert.False(stimulus.GetStimulusProfileResult(out result, out resultFile).IsError);
             Assert.Equal(StimulusResult.Failed, result);
 
+            foreach (string malformed in new[] { "set Speed = half open", "wait soon" })
+            {
+                string broken = TempFile("set Speed = 2000\n" + malformed + "\nset Speed = 3000\n");
+                Assert.False(stimulus.RunStimulusProfile(broken, Path.GetTempPath(), 10000, true, false).IsError);
+                Assert.True(SpinWait.SpinUntil(() => Stopped(stimulus), Wait));
+                Assert.False(stimulus.GetStimulusProfileResult(out result, out resultFile).IsError);
+                Assert.Equal(StimulusResult.Failed, result);
+                Assert.Contains(malformed + "\tfailed", File.ReadAllText(resultFile));
+                File.Delete(broken);
+            }
+
             Assert.Equal(unchecked((uint)ErrorCode.E_FILE_NOT_FOUND), stimulus.RunStimulusProfile(profile + ".missing", Path.GetTempPath(), 10000, true, false).Code);
             Assert.False(stimulus.UnreserveStimulusProfileManager().IsError);
             foreach (string f in new[] { profile, parameters, stopped })

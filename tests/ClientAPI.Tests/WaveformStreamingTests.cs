@@ -76,7 +76,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
         [Fact]
         public void DoubleWaveformBuffersHoldItsSamplesAtTheAskedRate()
         {
-            WaveformStreamSpecification[] specifications = { Specification(CrankAngle, 0), Specification(CrankAngle, 200) };
+            WaveformStreamSpecification[] specifications = { Specification(CrankAngle, 0), Specification("Aliases/Crank", 200) };
             var buffers = new ConcurrentQueue<WaveformDataDBLEventArgs>();
             EventHandler<WaveformDataDBLEventArgs> handler = (s, e) => buffers.Enqueue(e);
             Assert.False(_streaming.RegisterForDBLWaveformData(specifications, handler).IsError);

@@ -39,8 +39,8 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
 
             string[] aliases, channels;
             Assert.False(_workspace.GetAliasList(out aliases, out channels).IsError);
-            Assert.Equal(new[] { "Speed", "Throttle" }, aliases);
-            Assert.Equal(new[] { Speed, Throttle }, channels);
+            Assert.Equal(new[] { "Speed", "Throttle", "Crank" }, aliases);
+            Assert.Equal(new[] { Speed, Throttle, "Targets/Controller/Waveforms/Crank Angle" }, channels);
 
             Assert.True(_workspace.GetSystemNodeChildren("Targets/Nothing", out nodes).IsError);
             Assert.True(_workspace.GetSystemNodeChannelList("Targets/Nothing", out nodes).IsError);

@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -78,6 +82,14 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
         [Fact]
         public void StateDescribesTheDeployedSystem()
         {
+            // Service-locator queries whose clients hang up before they are answered leave the gateway answering.
+            var configuration = new ServiceConfiguration();
+            configuration.ReadConfiguration();
+            TcpClient[] clients = Enumerable.Range(0, 50).Select(i => new TcpClient(GatewayFixture.Address, configuration.ServiceLocatorPortNumber)).ToArray();
+            byte[] query = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: " + GatewayFixture.Address + "\r\n\r\n");
+            Array.ForEach(clients, c => c.GetStream().Write(query, 0, query.Length));
+            Array.ForEach(clients, c => c.Close());
+            Assert.Equal("VeriStand Gateway", new WebClient { Proxy = null }.DownloadString("http://" + GatewayFixture.Address + ":" + configuration.ServiceLocatorPortNumber + "/"));
             Deploy();
             SystemState state;
             string systemDefinition, workspaceFile, ip;
@@ -152,6 +164,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             Assert.True(_workspace.GetSingleChannelValue("Targets/Controller/User Channels/Nothing", out value).IsError);
             Assert.True(_workspace.SetMultipleChannelValues(new[] { Speed, "Nothing" }, new[] { 1.0, 2.0 }).IsError);
             Assert.True(_workspace.SetChannelVectorValues(GainTable, new double[] { 1, 2 }).IsError);
+            Assert.True(_workspace.SetSingleChannelValue(null, 1).IsError);
             double[] values;
             Assert.False(_workspace.GetMultipleChannelValues(new[] { Speed }, out values).IsError);
             Assert.Equal(1500, values[0]);
