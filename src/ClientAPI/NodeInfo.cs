@@ -7,7 +7,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
     /// </summary>
     public class NodeInfo
     {
-        public NodeInfo(NodeInfoType node)
+        internal NodeInfo(NodeInfoType node)
         {
             Name = node.Name;
             Path = node.Path;

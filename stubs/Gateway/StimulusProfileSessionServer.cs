@@ -22,8 +22,12 @@ namespace NationalInstruments.VeriStand.Gateway
         {
             public SequenceCallInfoType Call;
             public SequenceState State = SequenceState.Idle;
-            public DateTime Started = DateTime.UtcNow;
+            public double Time;
+            public DateTime Since = DateTime.UtcNow;
             public DataValue ReturnValue = new VoidValue();
+
+            // The sequence's time grows while it runs and holds otherwise.
+            public double Now => Time + (State == SequenceState.Running ? (DateTime.UtcNow - Since).TotalSeconds : 0);
         }
 
         private class Session
@@ -141,10 +145,8 @@ namespace NationalInstruments.VeriStand.Gateway
                 foreach (var sequence in sequences.ToArray())
                 {
                     Sequence s = sequence.Value;
-                    if (state == SequenceState.Running && s.State != SequenceState.Paused && s.State != SequenceState.SingleStepping)
-                    {
-                        s.Started = DateTime.UtcNow;
-                    }
+                    s.Time = state == SequenceState.Running && s.State != SequenceState.Paused && s.State != SequenceState.SingleStepping ? 0 : s.Now;
+                    s.Since = DateTime.UtcNow;
                     s.State = state;
                     _clients.Notify(c => c.OnSequenceStateChange(session_id, sequence.Key, (byte)state, aborted));
                     if (state == SequenceState.Stopped)
@@ -228,7 +230,7 @@ namespace NationalInstruments.VeriStand.Gateway
             {
                 Sequence sequence;
                 Error e = FindSequence(session_id, sequence_name, out sequence);
-                time = sequence == null || sequence.State == SequenceState.Idle ? 0 : (DateTime.UtcNow - sequence.Started).TotalSeconds;
+                time = sequence?.Now ?? 0;
                 return e;
             }
         }

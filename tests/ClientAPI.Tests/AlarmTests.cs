@@ -103,6 +103,9 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             Assert.Equal(AlarmFlag.Set, flag);
 
             Assert.False(_workspace.SetSingleChannelValue(Speed, 5950).IsError);
+            AlarmInfo[] infos;
+            Assert.False(_manager.GetMultipleAlarmsData(new[] { "Overspeed" }, 1000, out infos).IsError);
+            Assert.Equal(AlarmState.Tripped, infos[0].State);
             Assert.False(_workspace.SetSingleChannelValue(Speed, 3000).IsError);
             Assert.True(resets.TryTake(out line, Wait));
             Assert.Equal("Controller Overspeed", line);
@@ -110,9 +113,11 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             Assert.Equal(AlarmFlag.Cleared, flag);
 
             Assert.False(_manager.UnregisterForAlarmChange("Controller", "Overspeed", onChange).IsError);
+            var heard = new BlockingCollection<AlarmFlag>();
+            Assert.False(_manager.RegisterForAlarmChange("Controller", "Overspeed", (sender, e) => heard.Add(e.Flag)).IsError);
             Assert.False(_workspace.SetSingleChannelValue(Speed, 6500).IsError);
-            Assert.True(triggers.TryTake(out line, Wait));
-            Assert.Empty(changes);
+            Assert.True(heard.TryTake(out flag, Wait));
+            Assert.Empty(changes); // the change that reached the handler still registered did not reach the one unregistered
             Assert.True(_manager.RegisterForAlarmChange("Controller", "Nothing", onChange).IsError);
         }
     }

@@ -88,6 +88,8 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             Assert.False(calibration.GetRawValue(Temperature, out raw).IsError);
             Assert.Equal(90, raw);
             Assert.True(calibration.GetRawValue("Nothing", out raw).IsError);
+            Assert.True(calibration.SetThermocoupleCalibration("Nothing", ThermocoupleType.TYPE_K, TemperatureUnits.DEGC, CJCType.ICSensor, string.Empty, 0, 1).IsError);
+            Assert.True(calibration.RemoveCalibration("Nothing").IsError);
         }
 #pragma warning restore 618
     }

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using NationalInstruments.Restricted.VeriStand.ClientAPI;
 using Xunit;
 
@@ -34,7 +35,10 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             Assert.False(workspace.GetEngineState(out state, out workspaceFile, out file, out ip).IsError);
             Assert.Equal("local", ip);
             Assert.False(workspace.GetSystemDefinitionMD5Checksum(out md5).IsError);
-            Assert.Equal(32, md5.Length);
+            using (var hash = MD5.Create())
+            {
+                Assert.Equal(BitConverter.ToString(hash.ComputeHash(File.ReadAllBytes(GatewayFixture.SampleSystemDefinition))).Replace("-", ""), md5);
+            }
             string[] aliases, channels;
             Assert.False(workspace.GetAliasList(out aliases, out channels).IsError);
             Assert.Equal(new[] { "Speed", "Throttle", "Crank" }, aliases);

@@ -52,7 +52,10 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             IStimulusProfileSession attached = _factory.GetIStimulusProfileSession(id, GatewayFixture.Address);
             Assert.Equal("two ramps", attached.Description);
             Assert.Equal(session.SequenceNames, attached.SequenceNames);
+            var undeployed = new ManualResetEventSlim();
+            session.SessionUndeploy += (sender, e) => undeployed.Set();
             session.Undeploy();
+            Assert.True(undeployed.Wait(Wait));
             Assert.False(session.Deployed);
 
             var plugin = new RemoteSequenceCallInfo { SequencePath = "Sequences/Plugin.nivssdf", Target = "Controller" };
@@ -69,14 +72,27 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             string id;
             session.Deploy(true, out id);
             Assert.True(SpinWait.SpinUntil(() => session["Ramp:2"].State == SequenceState.Running, Wait));
-            session.Pause();
+            Error error;
+            session.Pause(out error);
+            Assert.False(error.IsError);
             Assert.True(SpinWait.SpinUntil(() => session["Ramp:1"].State == SequenceState.Paused, Wait));
-            session.SingleStep();
+            session.SingleStep(out error);
+            Assert.False(error.IsError);
             Assert.True(SpinWait.SpinUntil(() => session["Ramp:1"].State == SequenceState.SingleStepping, Wait));
             session.Run();
             session.Stop();
             Assert.True(complete.Wait(Wait));
-            session.Abort();
+            var aborted = new ManualResetEventSlim();
+            session["Ramp:2"].SequenceComplete += (sender, e) =>
+            {
+                if (e.Aborted)
+                {
+                    aborted.Set();
+                }
+            };
+            session.Abort(out error);
+            Assert.False(error.IsError);
+            Assert.True(aborted.Wait(Wait));
             session.Undeploy();
         }
 
@@ -104,24 +120,38 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             session.Deploy(false, out id);
             ISequenceControl ramp = session["Ramp:2"];
             var states = new BlockingCollection<SequenceState>();
-            var completed = new BlockingCollection<DataValue>();
+            var completed = new BlockingCollection<SequenceCompleteEventArgs>();
             ramp.StateChange += (sender, e) => states.Add(e.State);
-            ramp.SequenceComplete += (sender, e) => completed.Add(e.ReturnValue);
+            ramp.SequenceComplete += (sender, e) => completed.Add(e);
 
             ramp.Run();
             SequenceState state;
             Assert.True(states.TryTake(out state, Wait));
             Assert.Equal(SequenceState.Running, state);
-            ramp.Pause();
-            ramp.SingleStep();
-            Assert.True(ramp.GetSequenceTime() >= 0);
+            double started = ramp.GetSequenceTime();
+            Assert.True(SpinWait.SpinUntil(() => ramp.GetSequenceTime() > started, Wait));
+            Error error;
+            ramp.Pause(out error);
+            Assert.False(error.IsError);
+            Assert.True(states.TryTake(out state, Wait));
+            Assert.Equal(SequenceState.Paused, state);
+            double paused = ramp.GetSequenceTime();
+            Assert.Equal(paused, ramp.GetSequenceTime());
+            ramp.SingleStep(out error);
+            Assert.False(error.IsError);
+            Assert.True(states.TryTake(out state, Wait));
+            Assert.Equal(SequenceState.SingleStepping, state);
             ramp.Stop();
-            DataValue value;
-            Assert.True(completed.TryTake(out value, Wait));
-            Assert.Equal(1500.5, ((DoubleValue)value).Value);
+            SequenceCompleteEventArgs complete;
+            Assert.True(completed.TryTake(out complete, Wait));
+            Assert.Equal(1500.5, ((DoubleValue)complete.ReturnValue).Value);
+            Assert.False(complete.Aborted);
             Assert.Equal(1500.5, ((DoubleValue)ramp.GetReturnValue()).Value);
             Assert.Equal(SequenceState.Stopped, ramp.State);
-            ramp.Abort();
+            ramp.Abort(out error);
+            Assert.False(error.IsError);
+            Assert.True(completed.TryTake(out complete, Wait));
+            Assert.True(complete.Aborted);
             Assert.Throws<SequenceNotFoundException>(() => session["Nothing:1"]);
             session.Undeploy();
         }

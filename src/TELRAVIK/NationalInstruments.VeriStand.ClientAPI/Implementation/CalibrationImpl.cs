@@ -70,7 +70,6 @@ namespace NationalInstruments.VeriStand.ClientAPI
          try
          {
             error = _server.SetCalibration(channelName, (UInt16)ScaleType.THERMO, new double[0], (UInt16)thermocoupleType, (UInt16)units, (UInt16)cjcType, cjcChannelName, offset, scale);
-            error = Error.NoError;
          }
          catch (Exception e){ error = new Error(e); }
          return error;
@@ -82,7 +81,6 @@ namespace NationalInstruments.VeriStand.ClientAPI
          try
          {
             error = _server.SetCalibration(channelName, (UInt16)ScaleType.NONE, new double[0], (UInt16)ThermocoupleType.TYPE_B, (UInt16)TemperatureUnits.DEGC, (UInt16)CJCType.ICSensor, String.Empty, 0.0, 0.0);
-            error = Error.NoError;
          }
          catch (Exception e){ error = new Error(e); }
          return error;
