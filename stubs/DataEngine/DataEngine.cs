@@ -82,12 +82,13 @@ namespace NationalInstruments.VeriStand.DataEngine
         /// </summary>
         public void SetChannelValue(string name, double value)
         {
-            DataArray array = Deployed().Values[Deployed().Channel(name)];
+            string path = Deployed().Channel(name);
+            DataArray array = Deployed().Values[path];
             array.Value = array.Value.Select(v => value).ToArray();
             EventHandler<ChannelValueChangeEventArgs> handlers;
             lock (_monitors)
             {
-                _monitors.TryGetValue(Deployed().Channel(name), out handlers);
+                _monitors.TryGetValue(path, out handlers);
             }
             handlers?.Invoke(this, new ChannelValueChangeEventArgs(array));
         }

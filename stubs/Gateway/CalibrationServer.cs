@@ -122,16 +122,16 @@ namespace NationalInstruments.VeriStand.Gateway
             {
                 string path;
                 Error e = _system.FindChannel(channelName, out path);
-                if (!e.IsError && scaleType == 0)
-                {
-                    _settings.Remove(path);
-                }
-                else if (!e.IsError)
-                {
-                    _settings[path] = new object[] { scaleType, coefficients ?? new double[0], thermocoupleType, units, cjcType, cjcChannelName ?? string.Empty, offset, scale };
-                }
                 if (!e.IsError)
                 {
+                    if (scaleType == 0)
+                    {
+                        _settings.Remove(path);
+                    }
+                    else
+                    {
+                        _settings[path] = new object[] { scaleType, coefficients ?? new double[0], thermocoupleType, units, cjcType, cjcChannelName ?? string.Empty, offset, scale };
+                    }
                     // A polynomial (scale type 1) scales the channel's reading, as CalibrationServer2's does.
                     _system.Calibrations.Remove(path);
                     if (scaleType == 1)

@@ -158,8 +158,8 @@ namespace NationalInstruments.VeriStand.Gateway
             {
                 return new Error(ClientErrors.kSystemNotDeployed, "No system is deployed.");
             }
-            if ((!Definition.Nodes.TryGetValue(path ?? string.Empty, out node) && !Definition.Nodes.TryGetValue("Aliases/" + path, out node))
-                || (node.AliasOf != null && !Definition.Nodes.TryGetValue(node.AliasOf, out node)) || node.Type != type)
+            node = Resolve(path);
+            if (node == null || node.Type != type)
             {
                 node = null;
                 return Fail(GatewayError.UnknownNode, "Unknown " + type + ": " + path);
@@ -194,18 +194,29 @@ namespace NationalInstruments.VeriStand.Gateway
             {
                 return new Error(ClientErrors.kSystemNotDeployed, "No system is deployed.");
             }
-            SystemNode node;
-            if (!Definition.Nodes.TryGetValue(name ?? string.Empty, out node) && !Definition.Nodes.TryGetValue("Aliases/" + name, out node))
+            SystemNode node = Resolve(name);
+            if (node == null)
             {
                 return Fail(GatewayError.UnknownNode, "Unknown channel: " + name);
             }
-            channelPath = node.AliasOf ?? node.Path;
+            channelPath = node.Path;
             if (!Values.ContainsKey(channelPath))
             {
                 channelPath = null;
                 return Fail(GatewayError.UnknownNode, "Not a channel: " + name);
             }
             return Error.NoError;
+        }
+
+        // A node by its path or its alias ("Aliases/<name>" or <name>), an alias taken to the node it names; null if none.
+        private SystemNode Resolve(string name)
+        {
+            SystemNode node;
+            if (!Definition.Nodes.TryGetValue(name ?? string.Empty, out node) && !Definition.Nodes.TryGetValue("Aliases/" + name, out node))
+            {
+                return null;
+            }
+            return node.AliasOf == null || Definition.Nodes.TryGetValue(node.AliasOf, out node) ? node : null;
         }
     }
 }
