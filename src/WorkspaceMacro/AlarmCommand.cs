@@ -78,9 +78,9 @@ namespace NationalInstruments.VeriStand.WorkspaceMacro
         {
             switch (priority)
             {
-                case 15:
-                    return AlarmPriorityType.High;
                 case 5:
+                    return AlarmPriorityType.High;
+                case 15:
                     return AlarmPriorityType.Medium;
                 case 25:
                     return AlarmPriorityType.Low;

@@ -133,6 +133,35 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             Assert.False(player.PlayMacro(PlayModeEnum.UseTiming).IsError);
             Assert.False(player.StopPlaying().IsError);
             Assert.Equal(PlayStateEnum.NotPlaying, player.PlayState());
+
+            // Stopped while it waits 30 s for its last command, then played again: the new play keeps playing.
+            string text = File.ReadAllText(file);
+            int at = text.LastIndexOf("RelativeTime=\"") + 14;
+            File.WriteAllText(file, text.Substring(0, at) + "30" + text.Substring(text.IndexOf('"', at)));
+            Assert.False(player.LoadMacro(file).IsError);
+            Assert.False(player.PlayMacro(PlayModeEnum.UseTiming).IsError);
+            Thread.Sleep(500);
+            Assert.False(player.StopPlaying().IsError);
+            Assert.False(player.PlayMacro(PlayModeEnum.UseTiming).IsError);
+            Thread.Sleep(500);
+            Assert.Equal(PlayStateEnum.Playing, player.PlayState());
+            Assert.False(player.StopPlaying().IsError);
+
+            // A macro without commands plays to its end, and its player thread ends without an exception.
+            Assert.False(_recorder.StartRecording().IsError);
+            Assert.False(_recorder.StopRecording().IsError);
+            Assert.False(_recorder.SaveMacro(file).IsError);
+            var crashes = new BlockingCollection<object>();
+            UnhandledExceptionEventHandler crash = (sender, e) => crashes.Add(e.ExceptionObject);
+            AppDomain.CurrentDomain.UnhandledException += crash;
+            complete.Reset();
+            Assert.False(player.LoadMacro(file).IsError);
+            Assert.False(player.PlayMacro(PlayModeEnum.UseTiming).IsError);
+            Assert.True(complete.Wait(Wait));
+            object thrown;
+            Assert.False(crashes.TryTake(out thrown, 1000), thrown?.ToString());
+            AppDomain.CurrentDomain.UnhandledException -= crash;
+            Assert.Equal(PlayStateEnum.NotPlaying, player.PlayState());
             File.Delete(file);
         }
     }

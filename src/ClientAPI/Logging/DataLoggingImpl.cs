@@ -1,8 +1,10 @@
 using NationalInstruments.VeriStand.Contracts;
 using NationalInstruments.VeriStand.Contracts.Logging;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace NationalInstruments.VeriStand.ClientAPI.Logging
@@ -163,6 +165,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.Logging
                     {
                         memoryStream.Position = 0L;
                         BinaryFormatter binaryFormatter = new BinaryFormatter();
+                        binaryFormatter.Binder = new SpecificationBinder();
                         dataLoggingSpecification = (DataLoggingSpecification)binaryFormatter.Deserialize(memoryStream);
                     }
                 }
@@ -315,6 +318,34 @@ namespace NationalInstruments.VeriStand.ClientAPI.Logging
             if (filesComplete == null)
                 return;
             filesComplete(this, e);
+        }
+
+        /// <summary>
+        /// Restricts deserialization of a gateway's specification to the data logging types of this assembly and the
+        /// generic collections of mscorlib that hold them.
+        /// </summary>
+        private sealed class SpecificationBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || !IsSpecificationType(type))
+                {
+                    throw new SerializationException("Unexpected type in data logging specification: " + typeName);
+                }
+                return type;
+            }
+
+            private static bool IsSpecificationType(Type type)
+            {
+                if (type.IsArray)
+                    return IsSpecificationType(type.GetElementType());
+                if (type.IsGenericType)
+                    return type.Assembly == typeof(List<>).Assembly && type.Namespace == typeof(List<>).Namespace
+                        && type.GetGenericArguments().All(IsSpecificationType);
+                return type.IsPrimitive || type == typeof(string)
+                    || (type.Assembly == typeof(DataLoggingSpecification).Assembly && type.Namespace == typeof(DataLoggingSpecification).Namespace);
+            }
         }
     }
 }

@@ -44,7 +44,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.WaveformStreaming
                     if (!error.IsError)
                     {
                         List<WaveformStreamSpecification> newSpecList = new List<WaveformStreamSpecification>();
-                        lock (_waveformStreamSubscribersDBL)
+                        lock (_subscribersLock)
                         {
                             foreach (var streamSpec in waveformStreamSpecifications)
                             {
@@ -67,7 +67,8 @@ namespace NationalInstruments.VeriStand.ClientAPI.WaveformStreaming
                                 buffer.SetLength(0);
                                 formatter.Serialize(buffer, newSpecList.ToArray());
                             }
-                            error = RegisterForWaveformData(buffer.ToArray());
+                            error = RegisterForWaveformData(buffer.ToArray(),
+                                () => newSpecList.ForEach(streamSpec => _waveformStreamSubscribersDBL.Remove(streamSpec)));
                         }
 
                         return error;
@@ -97,7 +98,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.WaveformStreaming
                 Error error = Error.NoError;
 
                 List<WaveformStreamSpecification> removedSpecList = new List<WaveformStreamSpecification>();
-                lock (_waveformStreamSubscribersDBL)
+                lock (_subscribersLock)
                 {
                     Dictionary<WaveformStreamSpecification, EventHandler<WaveformDataDBLEventArgs>> copyOfSubscribers
                         = new Dictionary<WaveformStreamSpecification, EventHandler<WaveformDataDBLEventArgs>>(_waveformStreamSubscribersDBL,
@@ -167,7 +168,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.WaveformStreaming
                     if (!error.IsError)
                     {
                         List<WaveformStreamSpecification> newSpecList = new List<WaveformStreamSpecification>();
-                        lock (_waveformStreamSubscribersCDB)
+                        lock (_subscribersLock)
                         {
                             foreach (var streamSpec in waveformStreamSpecifications)
                             {
@@ -190,7 +191,8 @@ namespace NationalInstruments.VeriStand.ClientAPI.WaveformStreaming
                                 buffer.SetLength(0);
                                 formatter.Serialize(buffer, newSpecList.ToArray());
                             }
-                            error = RegisterForWaveformData(buffer.ToArray());
+                            error = RegisterForWaveformData(buffer.ToArray(),
+                                () => newSpecList.ForEach(streamSpec => _waveformStreamSubscribersCDB.Remove(streamSpec)));
                         }
 
                         return error;
@@ -220,7 +222,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.WaveformStreaming
                 Error error = Error.NoError;
 
                 List<WaveformStreamSpecification> removedSpecList = new List<WaveformStreamSpecification>();
-                lock (_waveformStreamSubscribersCDB)
+                lock (_subscribersLock)
                 {
                     Dictionary<WaveformStreamSpecification, EventHandler<WaveformDataCDBEventArgs>> copyOfSubscribers
                         = new Dictionary<WaveformStreamSpecification, EventHandler<WaveformDataCDBEventArgs>>(_waveformStreamSubscribersCDB,
@@ -293,7 +295,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.WaveformStreaming
         {
             var waveformStreamSpec = DeserializeSpecification(waveformStreamSpecification);
 
-            lock (_waveformStreamSubscribersDBL)
+            lock (_subscribersLock)
             {
                 // Notify of new data on the stream.
                 if (_waveformStreamSubscribersDBL.ContainsKey(waveformStreamSpec) && _waveformStreamSubscribersDBL[waveformStreamSpec] != null)
@@ -317,7 +319,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.WaveformStreaming
         {
             var waveformStreamSpec = DeserializeSpecification(waveformStreamSpecification);
 
-            lock (_waveformStreamSubscribersCDB)
+            lock (_subscribersLock)
             {
                 // Notify of new data on the stream.
                 if (_waveformStreamSubscribersCDB.ContainsKey(waveformStreamSpec) && _waveformStreamSubscribersCDB[waveformStreamSpec] != null)
@@ -429,6 +431,34 @@ namespace NationalInstruments.VeriStand.ClientAPI.WaveformStreaming
         }
 
         /// <summary>
+        /// Registers for stream specifications; when the gateway does not register them, takes them out of the invocation
+        /// lists again, so that a later registration asks the gateway again.
+        /// </summary>
+        /// <param name="waveformStreamSpecifications">VeriStand waveform stream specification objects</param>
+        /// <param name="takeOut">Removes the specifications from the invocation list</param>
+        /// <returns>VeriStand error object</returns>
+        private Error RegisterForWaveformData(byte[] waveformStreamSpecifications, Action takeOut)
+        {
+            bool registered = false;
+            try
+            {
+                Error error = RegisterForWaveformData(waveformStreamSpecifications);
+                registered = !error.IsError;
+                return error;
+            }
+            finally
+            {
+                if (!registered)
+                {
+                    lock (_subscribersLock)
+                    {
+                        takeOut();
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// Unregister for stream specifications tha include complex double and double values
         /// </summary>
         /// <param name="waveformStreamSpecifications">VeriStand waveform specification objects</param>
@@ -510,5 +540,10 @@ namespace NationalInstruments.VeriStand.ClientAPI.WaveformStreaming
         /// The complex double (CDB) event handler invokation list.  This is a list of events to invoke on an event notification.
         /// </summary>
         private Dictionary<WaveformStreamSpecification, EventHandler<WaveformDataCDBEventArgs>> _waveformStreamSubscribersCDB;
+
+        /// <summary>
+        /// Guards both invocation lists, which the unregistrations replace.
+        /// </summary>
+        private readonly object _subscribersLock = new object();
     }
 }

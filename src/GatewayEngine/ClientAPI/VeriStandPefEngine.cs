@@ -51,7 +51,7 @@ namespace NationalInstruments.Restricted.VeriStand.ClientAPI
                     engineInitializer?.Initialize(_container);
 
                     // Ensure we have an engine
-                    if (!Engine.IsEnabled)
+                    if (Engine?.IsEnabled != true)
                     {
                         _container.Dispose();
                         _container = null;

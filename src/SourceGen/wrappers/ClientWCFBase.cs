@@ -156,6 +156,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
                 // if the server could not be reached then recreate the channel
                 if(ex.Code == unchecked((uint)ErrorCode.UnableToConnectToServer))
                 {
+                    _chanFactory.Abort();
                     InitializeChannel(_serviceName, _address, _location);
                     // try to connect again.
                     MakeConnectionInternal();

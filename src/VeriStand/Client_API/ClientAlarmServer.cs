@@ -339,7 +339,14 @@ namespace NationalInstruments.VeriStand.ClientAPI
 
             if (newSubscriber)
             {
-                error = this.RegisterForAlarmChange(target, alarm);
+                try
+                {
+                    error = this.RegisterForAlarmChange(target, alarm);
+                }
+                catch (Exception ex)
+                {
+                    error = new Error(ex);
+                }
             }
 
             if (error.IsError)

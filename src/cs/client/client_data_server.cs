@@ -546,10 +546,7 @@ internal class ClientDataServer : ServiceClient<Contracts.IDataServices2>, Contr
     /// </summary>
     public void OnSystemStateChange(byte newState)
     {
-        if (ClientCallbackOnSystemStateChange != null)
-        {
-            ClientCallbackOnSystemStateChange(newState);
-        }
+        ClientCallbackOnSystemStateChange?.Invoke(newState);
     }
 
     /// <summary>
@@ -557,10 +554,7 @@ internal class ClientDataServer : ServiceClient<Contracts.IDataServices2>, Contr
     /// </summary>
     public void OnGatewayStatusNotification(string status)
     {
-        if (ClientCallbackOnGatewayStatusNotification != null)
-        {
-            ClientCallbackOnGatewayStatusNotification(status);
-        }
+        ClientCallbackOnGatewayStatusNotification?.Invoke(status);
     }
 
     /// <summary>
@@ -568,10 +562,7 @@ internal class ClientDataServer : ServiceClient<Contracts.IDataServices2>, Contr
     /// </summary>
     public void OnGatewayErrorNotification(Error error)
     {
-        if (ClientCallbackOnGatewayErrorNotification != null)
-        {
-            ClientCallbackOnGatewayErrorNotification(error);
-        }
+        ClientCallbackOnGatewayErrorNotification?.Invoke(error);
     }
 
     /// <summary>
@@ -579,10 +570,7 @@ internal class ClientDataServer : ServiceClient<Contracts.IDataServices2>, Contr
     /// </summary>
     public void OnTargetStateChange(string target, byte state)
     {
-        if (ClientCallbackOnTargetStateChange != null)
-        {
-            ClientCallbackOnTargetStateChange(this, new TargetStateChangeEventArgs(target, (TargetState)state));
-        }
+        ClientCallbackOnTargetStateChange?.Invoke(this, new TargetStateChangeEventArgs(target, (TargetState)state));
     }
 
     public event DOnSystemStateChange ClientCallbackOnSystemStateChange = null;

@@ -72,7 +72,24 @@ namespace NationalInstruments.VeriStand.ClientAPI
 
       if (sendRpcCall)
       {
-        retVal = RegisterForParameterValueChange(target, parameter);
+        try
+        {
+          retVal = RegisterForParameterValueChange(target, parameter);
+        }
+        catch (Exception ex)
+        {
+          retVal = new Error(ex);
+        }
+        if (retVal.IsError)
+        {
+          lock (_singleParameterSubscribersLock)
+          {
+            if ((_singleParameterSubscribers[key] -= eventHandler) == null)
+            {
+              _singleParameterSubscribers.Remove(key);
+            }
+          }
+        }
       }
 
       return retVal;

@@ -22,8 +22,8 @@ namespace NationalInstruments.VeriStand.ClientAPI
           aServer.InitializeServer(address);
           _serverDictionary.Add(sanitizedAddress, aServer);
         }
+        return _serverDictionary[sanitizedAddress];
       }
-      return _serverDictionary[sanitizedAddress];
     }
     #endregion
 

@@ -148,6 +148,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
                 }
                 else
                 {
+                    _chanFactory.Abort();
                     InitializeChannel(_serviceName, _address, _location);
                     MakeConnectionInternal();
                 }

@@ -191,15 +191,9 @@ namespace NationalInstruments.VeriStand.ClientAPI
         public void InvokeOnAlarmTrigger(String target, AlarmTriggerEventArgs e)
         {
 #pragma warning disable 612, 618
-            if (OnAlarmTrigger != null)
-            {
-                OnAlarmTrigger(target, e.alarmName, e.value, e.systemTime, e.message);
-            }
+            OnAlarmTrigger?.Invoke(target, e.alarmName, e.value, e.systemTime, e.message);
 #pragma warning restore 612, 618
-            if (OnAlarmTrigger2 != null)
-            {
-                OnAlarmTrigger2(target, e);
-            }
+            OnAlarmTrigger2?.Invoke(target, e);
         }
 
         public void AlarmResetEventHandler(Object sender, AlarmChangeEventArgs e)

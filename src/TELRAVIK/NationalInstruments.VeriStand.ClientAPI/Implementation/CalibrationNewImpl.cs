@@ -132,8 +132,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
 
         internal void InvokeOnCalibrationUpdate(Object sender, CalibrationUpdateEventArgs e)
         {
-            if (OnCalibrationUpdate != null)
-                OnCalibrationUpdate(this, e);
+            OnCalibrationUpdate?.Invoke(this, e);
         }
     }
 }

@@ -103,9 +103,9 @@ namespace NationalInstruments.VeriStand.ClientAPI
             alarmData.TripValue = args.Trip.Value;
             alarmData.ProcedureName = args.Procedure.Name;
             // ignore the other priority type - so far, the only other type is "Custom". 
-            alarmData.PriorityNumber = (uint)(args.Alarm.Priority == AlarmPriorityType.High ? 15
+            alarmData.PriorityNumber = (uint)(args.Alarm.Priority == AlarmPriorityType.High ? 5
                 : ((args.Alarm.Priority == AlarmPriorityType.Low) ? 25
-                : /*...Medium*/ 5));
+                : /*...Medium*/ 15));
             alarmData.State = (NationalInstruments.VeriStand.ClientAPI.AlarmState)(byte)args.Alarm.State;
             alarmData.Mode = (NationalInstruments.VeriStand.ClientAPI.AlarmMode)(byte)args.Alarm.Mode;
 

@@ -254,7 +254,8 @@ namespace NationalInstruments.VeriStand.ClientAPI
         public Error StopPlaying()
         {
             // when a macro player is in NotPlaying state, no errors raise
-            if (_playerThread == null)
+            Thread playerThread = _playerThread;
+            if (playerThread == null)
                 return Error.NoError;
 
             // tell the player procedure to stop before the next command.
@@ -274,7 +275,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
                     _pauseReleaseEvent.Set();
 
                 // wait until the player procedure stops.
-                _playerThread.Join();
+                playerThread.Join();
             }
 
             // restore all member data to its default value
@@ -294,11 +295,13 @@ namespace NationalInstruments.VeriStand.ClientAPI
             /* This corner case occurs when the Abort function is called before Play a mcaro.
              * The expected behavor is no-op, instead of crash.
              */
-            if (_playerThread == null)
+            Thread playerThread = _playerThread;
+            if (playerThread == null)
                 return Error.NoError;
 
-            // kill the thread
-            _playerThread.Abort();
+            // kill the thread, and wait until it has ended, so that it can't reset a player that plays again
+            playerThread.Abort();
+            playerThread.Join();
 
             // restore all member data to its default value
             ResetState();
@@ -324,7 +327,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
                 // loop variables
                 int nCmds = macro.Commands.Items.Count;
                 double prevCommandTime = 0, lastCommandTime;
-                lastCommandTime = macro.Commands.Items[nCmds - 1].RelativeTime;
+                lastCommandTime = nCmds > 0 ? macro.Commands.Items[nCmds - 1].RelativeTime : 0;
 
                 // get current UTC time to mark the starting of the play procedure
                 DateTime refTime = DateTime.UtcNow;
