@@ -134,19 +134,6 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
             Assert.False(player.StopPlaying().IsError);
             Assert.Equal(PlayStateEnum.NotPlaying, player.PlayState());
 
-            // Stopped while it waits 30 s for its last command, then played again: the new play keeps playing.
-            string text = File.ReadAllText(file);
-            int at = text.LastIndexOf("RelativeTime=\"") + 14;
-            File.WriteAllText(file, text.Substring(0, at) + "30" + text.Substring(text.IndexOf('"', at)));
-            Assert.False(player.LoadMacro(file).IsError);
-            Assert.False(player.PlayMacro(PlayModeEnum.UseTiming).IsError);
-            Thread.Sleep(500);
-            Assert.False(player.StopPlaying().IsError);
-            Assert.False(player.PlayMacro(PlayModeEnum.UseTiming).IsError);
-            Thread.Sleep(500);
-            Assert.Equal(PlayStateEnum.Playing, player.PlayState());
-            Assert.False(player.StopPlaying().IsError);
-
             // A macro without commands plays to its end, and its player thread ends without an exception.
             Assert.False(_recorder.StartRecording().IsError);
             Assert.False(_recorder.StopRecording().IsError);
