@@ -81,6 +81,9 @@ namespace NationalInstruments.VeriStand.Gateway
 
         public void Start()
         {
+            // The services share the process's thread pool, whose threads block in Mono's net.tcp receive loops (those
+            // of clients in the same process too); without threads at hand, a new connection can wait for one for good.
+            ThreadPool.SetMinThreads(100, 100);
             foreach (ServiceHost host in _hosts)
             {
                 host.Open();

@@ -13,9 +13,6 @@ namespace NationalInstruments.VeriStand.Gateway
                 Console.Error.WriteLine("usage: Gateway.exe <address to listen on, e.g. 127.0.0.1> [--legacy-calibration]");
                 return 2;
             }
-            // Each connection's receive loop holds one of Mono's thread pool threads; without threads at hand, a
-            // new connection can wait for one for good.
-            ThreadPool.SetMinThreads(100, 100);
             var stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) =>
             {

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using NationalInstruments.VeriStand.Gateway;
 using Xunit;
 
@@ -17,9 +16,6 @@ namespace NationalInstruments.VeriStand.ClientAPI.Tests
 
         public GatewayFixture()
         {
-            // The gateway's services and the tests' clients share this process's thread pool, whose threads block in
-            // Mono's net.tcp receive loops; without threads at hand, a new connection can wait for one for good.
-            ThreadPool.SetMinThreads(100, 100);
             _host.Start();
         }
 
