@@ -120,7 +120,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
             return error;
         }
 
-        /// <summary>Gets the state of multiple alarms on an TELRAVIK VeriStand Engine specified by TELRAVIK VeriStand target.</summary>
+        /// <summary>Gets the state of multiple alarms on an NI VeriStand Engine specified by NI VeriStand target.</summary>
         public Error GetMultipleAlarmsData(String target, String[] alarmNames, UInt32 timeout, out AlarmInfo[] alarmInfo)
         {
             alarmInfo = new AlarmInfo[0];

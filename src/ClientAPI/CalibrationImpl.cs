@@ -4,7 +4,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
 {
    /// <summary>This class implements the ICalibration interface.</summary>
    [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1001:TypesThatOwnDisposableFieldsShouldBeDisposable", Justification = "The ClientServer will be disposed when it's removed from the _servers dictionary. There are special cleanup cases in DisposeConnection(...) just in case the connection still exists when it would otherwise be disposed.")]
-   [Obsolete("This interface is obsolete in TELRAVIK VeriStand 2012 and later. Use the ICalibration2 interface instead.")]
+   [Obsolete("This interface is obsolete in NI VeriStand 2012 and later. Use the ICalibration2 interface instead.")]
    internal class CalibrationImpl : ICalibration
    {
       private ClientCalibrationServer _server;

@@ -338,7 +338,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
     /// </summary>
     /// <param name="target">the target where the SPEE is running</param>
     /// <param name="model">the name of the SPEE</param>
-    /// <param name="status">the status to set. Use <see cref="NationalInstruments.VeriStand.ClientAPI.SpeeStatus"/> constants. </param>
+    /// <param name="status">the status to set. Use <see cref="NationalInstruments.VeriStand.ClientAPI.ModelCommand"/> constants. </param>
     /// <returns>error if there is any (e.g. spee or target do not exist)</returns>
     public Error SetModelExecutionState(string target, string model, byte status)
     {
@@ -363,7 +363,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
     /// Sets the state of the specified SPEE (i.e. running, paused, idling)
     /// </summary>
     /// <param name="modelpath">the full path to the SPEE (e.g. target/spee)</param>
-    /// <param name="status">the status to set. Use <see cref="NationalInstruments.VeriStand.ClientAPI.SpeeStatus"/> constants. </param>
+    /// <param name="status">the status to set. Use <see cref="NationalInstruments.VeriStand.ClientAPI.ModelCommand"/> constants. </param>
     /// <returns>error if there is any (e.g. spee or target do not exist)</returns>
     public Error SetModelExecutionState(string modelpath, byte status)
     {

@@ -120,7 +120,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
         /// The ASAM object to convert from, which should implement the IBaseError interface.
         /// </param>
         /// <returns>
-        /// A JSON string that represents the ASAM object as a TELRAVIK VeriStand object of 
+        /// A JSON string that represents the ASAM object as an NI VeriStand object of 
         /// type JSON_Electrical_Error.
         /// </returns>
         private static string ASAMBaseErrorToNIVSElectricalErrorJSON(IBaseError asamError)
