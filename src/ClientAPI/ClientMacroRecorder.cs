@@ -297,116 +297,116 @@ namespace NationalInstruments.VeriStand.ClientAPI
 
         public class ModelCommandRecorder
         {
-            private ClientMacroRecorder _r;
-            public ModelCommandRecorder(ClientMacroRecorder Rarg)
+            private ClientMacroRecorder _recorder;
+            public ModelCommandRecorder(ClientMacroRecorder recorder)
             {
-                _r = Rarg;
+                _recorder = recorder;
             }
 
             public void SetExecutionState(string target, 
                            string modelpath, 
                            byte status)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = WorkspaceMacro.ModelCommand.SetExecutionState(target, modelpath, status);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
 
             public void SaveState(string target,
                        string modelPath,
                        string filePath)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = WorkspaceMacro.ModelCommand.SaveState(target, modelPath, filePath);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
 
             public void RestoreState(string target,
                        string modelPath,
                        string filePath)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = WorkspaceMacro.ModelCommand.RestoreState(target, modelPath,filePath);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
 
         }
 
         public class ModelManagerCommandRecorder
         {
-            private ClientMacroRecorder _r;
-            public ModelManagerCommandRecorder(ClientMacroRecorder Rarg)
+            private ClientMacroRecorder _recorder;
+            public ModelManagerCommandRecorder(ClientMacroRecorder recorder)
             {
-                _r = Rarg;
+                _recorder = recorder;
             }
 
             public void SetParameterValues(string target,
                           string[] parameters,
                           DataArray[] newValues)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = ModelManagerCommand.SetParameterValues(target, parameters, newValues);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
 
             public void SetSingleParameterValue(string target,
                                         string parameter,
                                         double newValue)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = ModelManagerCommand.SetSingleParameterValue(target, parameter, newValue);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
 
             public void SetMultipleParameterValues(string target,
                                        string[] parameters,
                                        double[] newValues)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = ModelManagerCommand.SetMultipleParameterValues(target,
                                                                                     parameters,
                                                                                     newValues);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
 
             public void SetParameterVectorValues(string target,
                                       string parameter,
                                       double[] newValues)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = ModelManagerCommand.SetParameterVectorValues(target, parameter, newValues);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
 
         }
 
         public class AlarmCommandRecorder
         {
-            private ClientMacroRecorder _r;
-            public AlarmCommandRecorder(ClientMacroRecorder Rarg)
+            private ClientMacroRecorder _recorder;
+            public AlarmCommandRecorder(ClientMacroRecorder recorder)
             {
-                _r = Rarg;
+                _recorder = recorder;
             }
 
             public void SetData(string target,
                                       string alarmName,
                                       AlarmInfoType alarmInfo)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = AlarmCommand.SetData(target,
                                       alarmName,
@@ -417,135 +417,135 @@ namespace NationalInstruments.VeriStand.ClientAPI
                                       alarmInfo.LowLimitChannelName,
                                       alarmInfo.LowLimit,
                                       alarmInfo.LowLimitIsConstant,
-                                      (byte)alarmInfo.Priority,
+                                      alarmInfo.Priority,
                                       alarmInfo.State,
                                       alarmInfo.Mode,
                                       alarmInfo.ProcedureName,
                                       alarmInfo.TripValue,
                                       alarmInfo.WatchChannel);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
 
             public void SetEnabledState(string target,
                                       string alarmName,
                                       bool enabled)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = AlarmCommand.SetEnabledState(target, alarmName, enabled);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
 
             public void SetMode(string target,
                                       string alarmName,
                                       byte mode)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = AlarmCommand.SetMode(target, alarmName, mode);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
         }
 
         public class ChannelFaultCommandRecorder
         {
-            private ClientMacroRecorder _r;
-            public ChannelFaultCommandRecorder(ClientMacroRecorder Rarg)
+            private ClientMacroRecorder _recorder;
+            public ChannelFaultCommandRecorder(ClientMacroRecorder recorder)
             {
-                _r = Rarg;
+                _recorder = recorder;
             }
 
             public void SetFaultValue(string chanName, double value)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = ChannelFaultCommand.SetFaultValue(chanName, value);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
 
             public void ClearFault(string chanName)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = ChannelFaultCommand.ClearFault(chanName);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
 
             public void ClearAllFaults()
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = ChannelFaultCommand.ClearAllFaults();
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
 
             public void SetMultipleFaults(string[] chanNames, double[] values)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = ChannelFaultCommand.SetMultipleFaults(chanNames, values);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
 
             public void ClearMultipleFaults(string[] channelNames)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = ChannelFaultCommand.ClearMultipleFaults(channelNames);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
         }
 
         public class WorkspaceCommandRecorder
         {
-            private ClientMacroRecorder _r;
-            public WorkspaceCommandRecorder(ClientMacroRecorder Rarg)
+            private ClientMacroRecorder _recorder;
+            public WorkspaceCommandRecorder(ClientMacroRecorder recorder)
             {
-                _r = Rarg;
+                _recorder = recorder;
             }
 
             public void SetChannelValues(string[] channels, DataArray[] newValues)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = WorkspaceCommand.SetChannelValues(channels, newValues);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
 
             public void SetSingleChannelValue(string channel, double newValue)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = WorkspaceCommand.SetSingleChannelValue(channel, newValue);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
 
             public void SetMultipleChannelValues(string[] channels, double[] newValues)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = WorkspaceCommand.SetMultipleChannelValues(channels, newValues);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
 
             public void SetChannelVectorValues(string channel, double[] newValues)
             {
-                if (!_r._recordMode)
+                if (!_recorder._recordMode)
                     return;
                 CommandBase wsCmd = WorkspaceCommand.SetChannelVectorValues(channel, newValues);
-                _r._wsMacro.Commands.Add(_r.ElapsedSeconds(), ref wsCmd);
-                wsCmd.Accept(_r);
+                _recorder._wsMacro.Commands.Add(_recorder.ElapsedSeconds(), ref wsCmd);
+                wsCmd.Accept(_recorder);
             }
         }
         #region Members

@@ -847,9 +847,9 @@ namespace NationalInstruments.VeriStand.ClientAPI
             }
           }
 
-          foreach (var proxy in matchingSubscribers)
+          foreach (var getSignalValuesResult in matchingSubscribers)
           {
-            _signalValuesSubscribers.Remove(proxy);
+            _signalValuesSubscribers.Remove(getSignalValuesResult);
           }
         }
       }

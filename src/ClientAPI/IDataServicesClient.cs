@@ -41,6 +41,6 @@ namespace NationalInstruments.VeriStand.ClientAPI
 	Error RunStimulusProfile(uint taskID, string file_path, string base_log_path, uint timeout, bool auto_start, bool stop_on_disconnect);
 	Error RunStimulusProfile(uint taskID, string file_path, string base_log_path, uint timeout, bool auto_start, bool stop_on_disconnect, string[] parameter_files);
 	Error StopStimulusProfile(uint taskID);
-	Error GetStimulusProfileResult(out byte temp, out string file_result);
+	Error GetStimulusProfileResult(out byte result, out string file_result);
   }
 }

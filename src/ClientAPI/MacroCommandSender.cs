@@ -241,10 +241,10 @@ namespace NationalInstruments.VeriStand.ClientAPI
             SendMacroCommandLine(command.RelativeTime, _genMacroCmdLine.Value);
 
             // get the interface named by the command
-            IModel ismgr = _interfaces.GetIModel(_gatewayIPAddress, command.Target, command.Path);
+            IModel iModel = _interfaces.GetIModel(_gatewayIPAddress, command.Target, command.Path);
 
             // ask the server to execute the command...
-            return ismgr.SetModelExecutionState((ModelCommand)(byte)args.State);
+            return iModel.SetModelExecutionState((ModelCommand)args.State);
         }
 
         /// <summary>
@@ -260,10 +260,10 @@ namespace NationalInstruments.VeriStand.ClientAPI
             SendMacroCommandLine(command.RelativeTime, _genMacroCmdLine.Value);
 
             // get the interface named by the command
-            IModel ismgr = _interfaces.GetIModel(_gatewayIPAddress, command.Target, command.Path);
+            IModel iModel = _interfaces.GetIModel(_gatewayIPAddress, command.Target, command.Path);
 
             // ask the server to execute the command...
-            return ismgr.SaveModelState(args.Filename);
+            return iModel.SaveModelState(args.Filename);
         }
 
         /// <summary>
@@ -279,10 +279,10 @@ namespace NationalInstruments.VeriStand.ClientAPI
             SendMacroCommandLine(command.RelativeTime, _genMacroCmdLine.Value);
 
             // get the interface named by the command
-            IModel ismgr = _interfaces.GetIModel(_gatewayIPAddress, command.Target, command.Path);
+            IModel iModel = _interfaces.GetIModel(_gatewayIPAddress, command.Target, command.Path);
 
             // ask the server to execute the command...
-            return ismgr.RestoreModelState(args.Filename);
+            return iModel.RestoreModelState(args.Filename);
         }
 
         /// <summary>

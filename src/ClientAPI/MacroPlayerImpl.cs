@@ -117,9 +117,9 @@ namespace NationalInstruments.VeriStand.ClientAPI
             else
             {
                 string reason;
-                string modCmdSchema = DirectoryUtilities.CommonApplicationData;
-                modCmdSchema = System.IO.Path.Combine(modCmdSchema, "Workspace Macro", "Workspace Macro.xsd");
-                if (Macro.DeserializeFrom(filePath, modCmdSchema, out _macro, out reason))
+                string schemaPath = DirectoryUtilities.CommonApplicationData;
+                schemaPath = System.IO.Path.Combine(schemaPath, "Workspace Macro", "Workspace Macro.xsd");
+                if (Macro.DeserializeFrom(filePath, schemaPath, out _macro, out reason))
                     err = Error.NoError;
                 else
                     err = new Error(4294659546u, reason);

@@ -56,19 +56,19 @@ namespace NationalInstruments.VeriStand.ClientAPI
             Error err;
             try
             {
-                byte overloadState = 0;
+                byte status = 0;
                 if (_target == string.Empty)
                 {
-                    err = _server.GetModelExecutionState(_name, out time, out overloadState);
+                    err = _server.GetModelExecutionState(_name, out time, out status);
                 }
                 else
                 {
-                    err = _server.GetModelExecutionState(_target, _name, out time, out overloadState);
+                    err = _server.GetModelExecutionState(_target, _name, out time, out status);
                 }
 
                 if (!err.IsError)
                 {
-                    state = (ModelState)overloadState;
+                    state = (ModelState)status;
                 }
             }
             catch (System.Exception ex)

@@ -17,14 +17,14 @@ namespace NationalInstruments.VeriStand.ClientAPI
         private String _sessionId;
         private String[] _targets;
         private Dictionary<String, SequenceControl> _sequenceTable;
-        private List<String> _seqeunceNames;
+        private List<String> _sequenceNames;
         private String _name;
         private String _gatewayIpAddress;
 
         #region Private Methods
         private void InitializeData(SequenceCallInfo[] sequences)
         {
-            _seqeunceNames = new List<string>(sequences.Length);
+            _sequenceNames = new List<string>(sequences.Length);
             _sequenceTable = new Dictionary<string, SequenceControl>();
             Dictionary<String, int> sequenceInstanceTable = new Dictionary<string, int>();
             HashSet<String> usedTargets = new HashSet<string>();
@@ -72,7 +72,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
                 String seqName = shortName + ":" + sequenceInstanceTable[shortName];
                 SequenceControl sc = new SequenceControl(this, seq, seqName, sequenceInstanceTable[shortName]);
                 _sequenceTable[seqName] = sc;
-                _seqeunceNames.Add(seqName);
+                _sequenceNames.Add(seqName);
             }
             _targets = new string[usedTargets.Count];
             usedTargets.CopyTo(_targets);
@@ -751,7 +751,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
         {
             get 
             {
-                return _seqeunceNames.ToArray();
+                return _sequenceNames.ToArray();
             }
         }
 

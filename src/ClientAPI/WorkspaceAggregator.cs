@@ -324,7 +324,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
         #region Public Members
 
         const string PefNodePrefix = "Data Engine";
-        const int AliasesLength = 8;
+        const int AliasPrefixLength = 8;
 
         public PefWorkspace(string address)
             : base(address)
@@ -373,7 +373,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
 
             var runtimeState = GetRuntimeStateAndThrowIfNotDeployed();
 
-            aliases = runtimeState.Aliases.Keys.Select(a => a.Substring(AliasesLength)).ToArray();
+            aliases = runtimeState.Aliases.Keys.Select(a => a.Substring(AliasPrefixLength)).ToArray();
             channels = runtimeState.Aliases.Values.ToArray();
 
             return Error.NoError;

@@ -158,8 +158,8 @@ namespace NationalInstruments.VeriStand.ClientAPI.Logging
             try
             {
                 byte[] specificationData;
-                Error sessionSpecification = this._server.GetDataLoggingSessionSpecification(sessionName, out specificationData);
-                if (!(bool)sessionSpecification)
+                Error error = this._server.GetDataLoggingSessionSpecification(sessionName, out specificationData);
+                if (!error)
                 {
                     using (MemoryStream memoryStream = new MemoryStream(specificationData))
                     {
@@ -171,7 +171,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.Logging
                 }
                 else
                     dataLoggingSpecification = null;
-                return sessionSpecification;
+                return error;
             }
             catch (Exception ex)
             {
