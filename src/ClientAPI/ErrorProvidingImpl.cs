@@ -129,14 +129,12 @@ namespace NationalInstruments.VeriStand.ClientAPI
             // The ASAM object has the same serialized values as the JSON string received by
             // this function should have, and because of this, we can just use the straight-forward 
             // Newtonsoft serialized JSON.
-            var nivsElectricalErrorJSON = Newtonsoft.Json.JsonConvert.SerializeObject(
+            return Newtonsoft.Json.JsonConvert.SerializeObject(
                 asamError,
                 new Newtonsoft.Json.JsonConverter[]
                 {
                    new Newtonsoft.Json.Converters.StringEnumConverter(),
                 });
-
-            return nivsElectricalErrorJSON;
         }
     }
 }

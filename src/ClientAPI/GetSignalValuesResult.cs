@@ -34,7 +34,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
         return new Error(e);
       }
 
-      if ((bool)_error)
+      if (_error)
       {
         return _error;
       }

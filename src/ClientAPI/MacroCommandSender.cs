@@ -106,8 +106,8 @@ namespace NationalInstruments.VeriStand.ClientAPI
             alarmData.PriorityNumber = (uint)(args.Alarm.Priority == AlarmPriorityType.High ? 5
                 : ((args.Alarm.Priority == AlarmPriorityType.Low) ? 25
                 : /*...Medium*/ 15));
-            alarmData.State = (NationalInstruments.VeriStand.ClientAPI.AlarmState)(byte)args.Alarm.State;
-            alarmData.Mode = (NationalInstruments.VeriStand.ClientAPI.AlarmMode)(byte)args.Alarm.Mode;
+            alarmData.State = (NationalInstruments.VeriStand.ClientAPI.AlarmState)args.Alarm.State;
+            alarmData.Mode = (NationalInstruments.VeriStand.ClientAPI.AlarmMode)args.Alarm.Mode;
 
             // no need to send other information
             return iAlarm.SetAlarmData(alarmData);
@@ -144,7 +144,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
 
             // get the alarm interface, then call SetAlarmMode()
             IAlarm iAlarm = _interfaces.GetIAlarm(command.Target, command.Name, _gatewayIPAddress);
-            return iAlarm.SetAlarmMode((ClientAPI.AlarmMode)(byte)args.Value);
+            return iAlarm.SetAlarmMode((ClientAPI.AlarmMode)args.Value);
         }
 
         /// <summary>

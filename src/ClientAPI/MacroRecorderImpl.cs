@@ -48,9 +48,8 @@ namespace NationalInstruments.VeriStand.ClientAPI
         /// <returns>err.IsError tells if the command is sent correctly or not.</returns>
         public Error StartRecording()
         {
-            Error err = Error.NoError;
             _recorder.StartRecording();
-            return err;
+            return Error.NoError;
         }
 
         /// <summary>
@@ -59,9 +58,8 @@ namespace NationalInstruments.VeriStand.ClientAPI
         /// <returns>err.IsError tells if the command is sent correctly or not.</returns>
         public Error StopRecording()
         {
-            Error err = Error.NoError;
             _recorder.StopRecording();
-            return err;
+            return Error.NoError;
         }
 
         /// <summary>
@@ -70,9 +68,8 @@ namespace NationalInstruments.VeriStand.ClientAPI
         /// <returns>err.IsError tells if the command is sent correctly or not.</returns>
         public Error ResumeRecording()
         {
-            Error err = Error.NoError;
             _recorder.ResumeRecording();
-            return err;
+            return Error.NoError;
         }
 
         /// <summary>

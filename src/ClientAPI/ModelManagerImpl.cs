@@ -531,8 +531,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
             {
                 string[] paramList = new string[] { parameter };
                 double[] valList = new double[] { newValue };
-                Error result = SetMultipleParameterValues(paramList, valList);
-                return result;
+                return SetMultipleParameterValues(paramList, valList);
             }
             catch (Exception e)
             {
@@ -563,8 +562,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
             {
                 string[] paramList = new string[] { parameter };
                 double[] valList = new double[] { newValue };
-                Error result = SetMultipleParameterValues(target, paramList, valList);
-                return result;
+                return SetMultipleParameterValues(target, paramList, valList);
             }
             catch (Exception e)
             {

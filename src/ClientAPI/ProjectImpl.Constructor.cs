@@ -27,8 +27,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
             Error result = _server.Open(project_path, username, password, out _id);
             if (result)
             {
-                Exception e = new VeriStandException(result);
-                throw e;
+                throw new VeriStandException(result);
             }
         }
     }

@@ -235,7 +235,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
         public override Error LockConnection(string old_password, string new_password)
         {
             if (string.IsNullOrEmpty(new_password?.Trim()))
-                return (Error) ClientErrors.kUnsecurePassword;
+                return ClientErrors.kUnsecurePassword;
 
             return ConvertExceptionToError(() => ActiveWorkspace.LockConnection(old_password, new_password));
         }
@@ -259,7 +259,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
         {
             FileInfo file_info = new FileInfo(file_path);
             if (!file_info.Exists)
-                return (Error) ClientErrors.kPathNotFound;
+                return ClientErrors.kPathNotFound;
 
             return ConvertExceptionToError(() => ActiveWorkspace.RunWorkspaceFile(file_path, launchworkspace, deploysystemdefinition, timeout, user_name, password));
         }

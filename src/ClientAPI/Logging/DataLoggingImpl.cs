@@ -129,7 +129,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.Logging
             {
                 int sessionState = 0;
                 Error error = this._server.GetDataLoggingSessionState(sessionName, out sessionState);
-                state = (bool)error ? DataLoggingSessionState.Complete : (DataLoggingSessionState)sessionState;
+                state = error ? DataLoggingSessionState.Complete : (DataLoggingSessionState)sessionState;
                 return error;
             }
             catch (Exception ex)

@@ -220,7 +220,7 @@ namespace NationalInstruments.VeriStand.ClientAPI.Logging
 
             set
             {
-                this.retriggerCount = value ? (long)-1 : 0;
+                this.retriggerCount = value ? -1 : 0;
             }
         }
 

@@ -93,10 +93,10 @@ namespace NationalInstruments.VeriStand.ClientAPI
                 NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
                 binding.TransactionFlow = _configuration.TcpBinding.TransactionFlow;
                 binding.TransferMode     = _configuration.TcpBinding.TransferMode;
-                binding.MaxBufferPoolSize = (long)_configuration.TcpBinding.MaxBufferPoolSize;
+                binding.MaxBufferPoolSize = _configuration.TcpBinding.MaxBufferPoolSize;
                 binding.MaxBufferSize    = _configuration.TcpBinding.MaxBufferSize;
                 binding.MaxConnections   = _configuration.TcpBinding.MaxConnections;
-                binding.MaxReceivedMessageSize = (long)_configuration.TcpBinding.MaxReceivedMessageSize;
+                binding.MaxReceivedMessageSize = _configuration.TcpBinding.MaxReceivedMessageSize;
  
                 maxItemsInObjectGraph = _configuration.TcpBinding.MaxItemsInObjectGraph;
                 _configuration.TcpBinding.ReaderQuotas.CopyTo(binding.ReaderQuotas);
@@ -119,10 +119,10 @@ namespace NationalInstruments.VeriStand.ClientAPI
                 NetNamedPipeBinding binding = new NetNamedPipeBinding();
                 binding.TransactionFlow = _configuration.PipeBinding.TransactionFlow;
                 binding.TransferMode = _configuration.PipeBinding.TransferMode;
-                binding.MaxBufferPoolSize = (long)_configuration.PipeBinding.MaxBufferPoolSize;
+                binding.MaxBufferPoolSize = _configuration.PipeBinding.MaxBufferPoolSize;
                 binding.MaxBufferSize = _configuration.PipeBinding.MaxBufferSize;
                 binding.MaxConnections = _configuration.PipeBinding.MaxConnections;
-                binding.MaxReceivedMessageSize = (long)_configuration.PipeBinding.MaxReceivedMessageSize;
+                binding.MaxReceivedMessageSize = _configuration.PipeBinding.MaxReceivedMessageSize;
 
                 maxItemsInObjectGraph = _configuration.PipeBinding.MaxItemsInObjectGraph;
                 _configuration.PipeBinding.ReaderQuotas.CopyTo(binding.ReaderQuotas);

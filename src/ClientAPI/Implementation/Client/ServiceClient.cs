@@ -183,7 +183,7 @@ namespace NationalInstruments.VeriStand.ClientAPI
                         DisposeChannel();
                         if (ex is EndpointNotFoundException)
                         {
-                            throw new VeriStandException((ErrorCode)ErrorCode.Error_gatewayConnectionLost,
+                            throw new VeriStandException(ErrorCode.Error_gatewayConnectionLost,
                                 "Could not connect to the VeriStand server.  Make sure you have the correct address to the gateway, the gateway is running, and any firewalls are configured correctly before attempting to connect.",
                                 ex);
                         }
